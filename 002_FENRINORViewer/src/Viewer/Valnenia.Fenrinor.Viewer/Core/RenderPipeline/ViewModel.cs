@@ -1,0 +1,7 @@
+using Valnenia.Fenrinor.Pdf;
+using Windows.Foundation;
+
+namespace Valnenia.Fenrinor.Viewer;
+
+/// <summary>Request for a rectangular region of a page, identified by its page index.</summary>
+public readonly record struct PageRectRequest(int PageIndex, PdfRect Rect);
