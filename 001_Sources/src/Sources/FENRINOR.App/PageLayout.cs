@@ -68,7 +68,7 @@ public static class PageLayout
     {
         var slots = new List<List<int>>();
         if (mode == PageViewMode.Single) { slots.Add([current]); return slots; }
-        if (mode == PageViewMode.Vertical)
+        if (mode == PageViewMode.Continuous)
         {
             for (int i = 0; i < count; i++) slots.Add([i]);
             return slots;

@@ -166,10 +166,10 @@ internal static class PdfNative
     {
     }
 
-    [DllImport("pdfium.dll", EntryPoint = "FPDFAnnot_AddInkStroke", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("pdfium", EntryPoint = "FPDFAnnot_AddInkStroke", CallingConvention = CallingConvention.Cdecl)]
     public static extern int AddInkStroke(IntPtr annot, IntPtr points, nuint count);
 
-    [DllImport("pdfium.dll", EntryPoint = "FPDFLink_Enumerate", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("pdfium", EntryPoint = "FPDFLink_Enumerate", CallingConvention = CallingConvention.Cdecl)]
     public static extern int EnumerateLinks(IntPtr page, ref int startPos, out IntPtr link);
 
     public static T From<T>(IntPtr pointer) where T : class =>

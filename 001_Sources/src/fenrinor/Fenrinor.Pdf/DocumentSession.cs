@@ -437,12 +437,12 @@ public sealed class DocumentSession : IAsyncDisposable
         catch (PdfOpenException ex) when (ex.Error == PdfOpenError.PasswordRequired)
         {
             await session.DisposeAsync();
-            return new OpenResult.NeedsPassword(Wrong: false);
+            return new OpenResult.NeedsPassword(Rejected: false);
         }
         catch (PdfOpenException ex) when (ex.Error == PdfOpenError.WrongPassword)
         {
             await session.DisposeAsync();
-            return new OpenResult.NeedsPassword(Wrong: true);
+            return new OpenResult.NeedsPassword(Rejected: true);
         }
         catch (PdfOpenException ex)
         {
@@ -1618,7 +1618,7 @@ public sealed class DocumentSession : IAsyncDisposable
         chain.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
         bool trusted = chain.Build(certificate) && chain.ChainStatus.Length == 0;
         detail = certificate.Subject;
-        return trusted ? SignatureStatus.Valid : SignatureStatus.ValidUntrusted;
+        return trusted ? SignatureStatus.Valid : SignatureStatus.Untrusted;
     }
 
     static bool CoversFromStart(int[] range)

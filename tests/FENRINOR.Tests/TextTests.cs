@@ -1,0 +1,19 @@
+using Valnenia.Fenrinor.Pdf;
+
+namespace FENRINOR.Tests;
+
+public class TextTests
+{
+    [Fact]
+    public async Task PageTextIsReadAndSearchFindsAWordWithItsPageAndRectangle()
+    {
+        await using var session = await OpenTests.Open(TestPdf.Text("Alpha beta", "Gamma needle delta"));
+        Assert.Equal("Gamma needle delta", (await session.GetTextAsync(1)).Trim());
+        var hit = Assert.Single(await session.SearchAsync("needle"));
+        Assert.Equal((1, 6, 6), (hit.PageIndex, hit.CharIndex, hit.Count));
+        var rect = Assert.Single(hit.Quads);
+        Assert.InRange(rect.Left, 140, 200);
+        Assert.InRange(rect.Bottom, 690, 705);
+        Assert.True(rect.Top > rect.Bottom && rect.Right > rect.Left);
+    }
+}
