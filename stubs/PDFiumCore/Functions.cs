@@ -94,6 +94,7 @@ namespace PDFiumCore
         [DllImport(Lib)] public static extern int FPDFPageObj_CountMarks(IntPtr obj);
         [DllImport(Lib)] public static extern IntPtr FPDFPageObj_GetMark(IntPtr obj, CULong index);
         [DllImport(Lib)] public static extern int FPDFPageObjMark_GetName(IntPtr mark, IntPtr buffer, CULong length, CULong* needed);
+        [DllImport(Lib)] public static extern int FPDFPageObjMark_GetParamStringValue(IntPtr mark, [MarshalAs(UnmanagedType.LPUTF8Str)] string key, IntPtr buffer, CULong length, CULong* needed);
         [DllImport(Lib)] public static extern int FPDFImageObj_LoadJpegFileInline(IntPtr* pages, int count, IntPtr image, IntPtr access);
         [DllImport(Lib)] public static extern int FPDFImageObj_SetMatrix(IntPtr image, double a, double b, double c, double d, double e, double f);
         [DllImport(Lib)] public static extern IntPtr FPDFPageObj_CreateNewPath(float x, float y);
@@ -119,6 +120,7 @@ namespace PDFiumCore
         [DllImport(Lib)] public static extern void FORM_ReplaceSelection(IntPtr form, IntPtr page, ushort* text);
         [DllImport(Lib)] public static extern int FORM_SelectAllText(IntPtr form, IntPtr page);
         [DllImport(Lib)] public static extern int FORM_SetFocusedAnnot(IntPtr form, IntPtr annot);
+        [DllImport(Lib)] public static extern int FORM_ForceToKillFocus(IntPtr form);
         [DllImport(Lib)] public static extern void FPDF_FFLDraw(IntPtr form, IntPtr bitmap, IntPtr page, int x, int y, int width, int height, int rotate, int flags);
 
         [DllImport(Lib)] public static extern int FPDF_ImportPagesByIndex(IntPtr dest, IntPtr source, int* indices, CULong length, int index);
@@ -313,6 +315,14 @@ namespace PDFiumCore
             return result;
         }
 
+        public static int FPDFPageObjMarkGetParamStringValue(FpdfPageobjectmarkT mark, string key, IntPtr buffer, uint length, ref uint needed)
+        {
+            CULong size = default;
+            int result = Pdfium.FPDFPageObjMark_GetParamStringValue(Of(mark), key, buffer, Pdfium.L(length), &size);
+            needed = Pdfium.U(size);
+            return result;
+        }
+
         public static int FPDFImageObjLoadJpegFileInline(FpdfPageT pages, int count, FpdfPageobjectT image, FPDF_FILEACCESS access)
         {
             IntPtr page = Of(pages);
@@ -369,6 +379,7 @@ namespace PDFiumCore
 
         public static int FORM_SelectAllText(FpdfFormHandleT form, FpdfPageT page) => Pdfium.FORM_SelectAllText(Of(form), Of(page));
         public static int FORM_SetFocusedAnnot(FpdfFormHandleT form, FpdfAnnotationT annot) => Pdfium.FORM_SetFocusedAnnot(Of(form), Of(annot));
+        public static int FORM_ForceToKillFocus(FpdfFormHandleT form) => Pdfium.FORM_ForceToKillFocus(Of(form));
         public static void FPDF_FFLDraw(FpdfFormHandleT form, FpdfBitmapT bitmap, FpdfPageT page, int x, int y, int width, int height, int rotate, int flags)
             => Pdfium.FPDF_FFLDraw(Of(form), Of(bitmap), Of(page), x, y, width, height, rotate, flags);
     }

@@ -391,12 +391,13 @@ public sealed class DocumentSession : IAsyncDisposable
         try
         {
             uint length = 0;
-            PDFiumCore.fpdf_edit.FPDFPageObjMarkGetName(mark, pin.AddrOfPinnedObject(), (uint)buffer.Length,
-                ref length);
+            // An /OC mark's tag is OC; the layer's own name is the /Name of its property dictionary.
+            if (PDFiumCore.fpdf_edit.FPDFPageObjMarkGetParamStringValue(mark, "Name", pin.AddrOfPinnedObject(),
+                    (uint)buffer.Length, ref length) == 0)
+                PDFiumCore.fpdf_edit.FPDFPageObjMarkGetName(mark, pin.AddrOfPinnedObject(), (uint)buffer.Length,
+                    ref length);
             int count = (int)Math.Min(length, (uint)buffer.Length);
-            if (count > 0 && buffer[count - 1] == 0)
-                count--;
-            return Encoding.ASCII.GetString(buffer, 0, Math.Max(0, count));
+            return Encoding.Unicode.GetString(buffer, 0, count).TrimEnd('\0');
         }
         finally
         {
@@ -1316,6 +1317,7 @@ public sealed class DocumentSession : IAsyncDisposable
             PDFiumCore.fpdf_formfill.FORM_SetFocusedAnnot(_form, annot);
             PDFiumCore.fpdf_formfill.FORM_SelectAllText(_form, page);
             PDFiumCore.fpdf_formfill.FORM_ReplaceSelection(_form, page, ref wide[0]);
+            PDFiumCore.fpdf_formfill.FORM_ForceToKillFocus(_form);
         }
         PDFiumCore.fpdf_annot.FPDFPageCloseAnnot(annot);
         return index;
