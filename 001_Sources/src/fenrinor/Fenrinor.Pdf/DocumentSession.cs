@@ -336,6 +336,11 @@ public sealed class DocumentSession : IAsyncDisposable
             index += offset;
             var start = Math.Max(0, index - 220);
             var end = Math.Min(pdf.Length, index + 220);
+            // Only this group's own object: a neighbour's /Name is not its name.
+            start += Math.Max(0, pdf[start..index].LastIndexOf("obj"u8));
+            var close = pdf[index..end].IndexOf("endobj"u8);
+            if (close >= 0)
+                end = index + close;
             var window = pdf[start..end];
             var name = PdfName(window);
             if (name is not null && !result.Contains(name))
@@ -1589,7 +1594,9 @@ public sealed class DocumentSession : IAsyncDisposable
         System.Security.Cryptography.Pkcs.SignedCms cms;
         try
         {
-            cms = new System.Security.Cryptography.Pkcs.SignedCms();
+            // A detached signature is checked over the bytes its range covers.
+            cms = new System.Security.Cryptography.Pkcs.SignedCms(
+                new System.Security.Cryptography.Pkcs.ContentInfo(Covered(source, range)), detached: true);
             cms.Decode(contents);
             cms.CheckSignature(verifySignatureOnly: true);
         }
@@ -1621,6 +1628,20 @@ public sealed class DocumentSession : IAsyncDisposable
         bool trusted = chain.Build(certificate) && chain.ChainStatus.Length == 0;
         detail = certificate.Subject;
         return trusted ? SignatureStatus.Valid : SignatureStatus.Untrusted;
+    }
+
+    static byte[] Covered(MappedPdfSource source, int[] range)
+    {
+        var bytes = new List<byte>();
+        for (int i = 0; i + 1 < range.Length; i += 2)
+        {
+            if (range[i] < 0 || range[i + 1] < 0 || range[i] + (long)range[i + 1] > source.Length)
+                return [];
+            var buffer = new byte[range[i + 1]];
+            source.Read(range[i], buffer);
+            bytes.AddRange(buffer);
+        }
+        return [.. bytes];
     }
 
     static bool CoversFromStart(int[] range)
