@@ -74,6 +74,16 @@ public sealed class PdfViewport : UserControl
         SizeChanged += (_, _) => _ = RelayoutAsync();
     }
 
+    /// <summary>Bytes in a megabyte, the unit of the cache setting.</summary>
+    public const ulong MegabyteBytes = 1024 * 1024;
+
+    /// <summary>Whether a failure means the drive that holds the file is gone (removed or not ready).</summary>
+    public static Task<bool> IsDriveGoneAsync(Exception error) => Task.FromResult(error is DriveNotFoundException
+        || error is IOException { HResult: unchecked((int)0x80070015) or unchecked((int)0x80070037) });
+
+    /// <summary>Redraws the document after the render settings changed.</summary>
+    public void ApplyRenderSettings() => _ = RefreshAsync();
+
     public DocumentSession? Session => _session;
     public int CurrentPage => _page;
     public int PageCount => _pages.Count;
@@ -106,7 +116,7 @@ public sealed class PdfViewport : UserControl
         }
     }
 
-    private static bool UsesRectGesture(ViewerTool t) => t is ViewerTool.Highlight or ViewerTool.Rectangle or ViewerTool.Ellipse or ViewerTool.SignRect;
+    private static bool UsesRectGesture(ViewerTool t) => t is ViewerTool.SignImage or ViewerTool.PlaceImage or ViewerTool.ReplaceText or ViewerTool.Redact;
     private static bool UsesInkGesture(ViewerTool t) => t is ViewerTool.Pen or ViewerTool.SignDraw;
 
     public async Task AttachAsync(DocumentSession session)
@@ -141,7 +151,7 @@ public sealed class PdfViewport : UserControl
 
     public async Task SetZoomAsync(double percent, Point? anchor = null)
     {
-        ZoomMode = ZoomKind.Custom;
+        ZoomMode = ZoomKind.Percent;
         await ZoomToAsync(Math.Clamp(percent, 10, 1600), anchor);
     }
     public async Task ZoomByAsync(double factor, Point? anchor = null) => await SetZoomAsync(_zoom * factor, anchor);
@@ -288,7 +298,7 @@ public sealed class PdfViewport : UserControl
                 var height = _scroll.ViewportHeight > 1 ? _scroll.ViewportHeight : ActualHeight;
                 if (width < 1) return;
                 if (height < 1) height = 32;
-                if (ZoomMode != ZoomKind.Custom)
+                if (ZoomMode != ZoomKind.Percent)
                     _zoom = PageLayout.ZoomPercent(_pages[_page], _rotation, ZoomMode, _zoom, width, height);
                 _boxes = PageLayout.Arrange(_pages, Mode, _page, _rotation, _zoom, width);
                 var (w, h) = PageLayout.Extent(_boxes, width);
@@ -560,7 +570,7 @@ public sealed class PdfViewport : UserControl
         _page = page;
         if (UsesInkGesture(Tool)) { _ink.Clear(); _ink.Add(ScreenToPdf(page, point.X, point.Y)); _dragging = true; return; }
         if (UsesRectGesture(Tool)) { _rectStart = _rectEnd = ScreenToPdf(page, point.X, point.Y); _rectDragging = true; _dragging = true; return; }
-        if (Tool is ViewerTool.TextBox or ViewerTool.Note) { TextRequested?.Invoke(this, point); return; }
+        if (Tool is ViewerTool.FreeText or ViewerTool.Note) { TextRequested?.Invoke(this, point); return; }
         _dragging = true;
         _ = HitAsync(page, point, true);
     }
