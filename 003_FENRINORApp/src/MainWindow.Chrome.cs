@@ -49,7 +49,7 @@ public sealed partial class MainWindow
         foreach (var tab in Tabs.TabItems.OfType<TabViewItem>().ToList())
         {
             if (tab.Tag is not PdfViewport view) continue;
-            if (!await ConfirmDiscardAsync(view)) return; // user cancelled: window stays open
+            if (!await ConfirmSaveAsync(view)) return; // user cancelled: window stays open
             if (view.Session != null) await view.Session.DisposeAsync();
             view.Detach();
             Tabs.TabItems.Remove(tab);
@@ -145,7 +145,7 @@ public sealed partial class MainWindow
             case 16:
                 this.PaletteQuery = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBox>(target);
                 this.PaletteQuery.TextChanged += this.Palette_Filter;
-                ((global::Microsoft.UI.Xaml.Controls.TextBox)this.PaletteQuery).KeyDown += this.Palette_Key;
+                ((global::Microsoft.UI.Xaml.Controls.TextBox)this.PaletteQuery).KeyDown += this.PaletteQuery_KeyDown;
                 break;
             case 17:
                 this.PaletteList = WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ListView>(target);

@@ -56,42 +56,6 @@ public sealed partial class MainWindow
             : new SolidColorBrush(Microsoft.UI.Colors.Transparent);
     }
 
-    async void Thumb_ContainerContentChanging(ListViewBase _, ContainerContentChangingEventArgs args)
-    {
-        if (args.InRecycleQueue)
-            return;
-        if (args.Item is not ThumbItem model)
-            return;
-        var holder = new Border
-        {
-            Width = 112,
-            Height = 150,
-            BorderThickness = new Thickness(2),
-            CornerRadius = new CornerRadius(2),
-            Background = new SolidColorBrush(Microsoft.UI.Colors.White),
-            TabFocusNavigation = Microsoft.UI.Xaml.Input.KeyboardNavigationMode.Once
-        };
-        var image = new Image { Width = 108, Height = 142, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform };
-        holder.Child = image;
-        Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(holder, model.Page.ToString());
-        args.ItemContainer!.Content = holder;
-        var session = Active?.Session;
-        if (session is null)
-            return;
-        try
-        {
-            var bitmap = await session.RenderThumbAsync(model.Page, 400);
-            if (args.ItemContainer.Content == holder)
-                image.Source = Bitmap(bitmap);
-            PaintThumb(model.Page, Active?.CurrentPage == model.Page);
-        }
-        catch (Exception ex)
-        {
-            if (_thumbs.Items.Contains(model))
-                await ShowFailureAsync(ex);
-        }
-    }
-
     void AddOutline(OutlineNode node, int depth)
     {
         var button = new Button { Content = node.Title, HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(depth * 12D, 0D, 0D, 0D) };
@@ -242,7 +206,7 @@ public sealed partial class MainWindow
                 if (await ConfirmAsync(Strings.Get("SettingsTitle"), settingsPanel, Strings.Get("OpenSettingsFile"), Strings.Get("Cancel")).ConfigureAwait(true) != ContentDialogResult.Primary
                     || SettingsStore.PathForOpen() is not { } settingsPath)
                     break;
-                OpenBeside(settingsPath[^12..]);
+                _ = Process.Start(new ProcessStartInfo(settingsPath) { UseShellExecute = true });
             }
         }
     }
@@ -275,16 +239,16 @@ public sealed partial class MainWindow
         Uri? final = response.RequestMessage?.RequestUri;
         return response.IsSuccessStatusCode && final is not null
             && final.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
-            && final.IdnHost.Equals("updates.pdfviewer.example", StringComparison.OrdinalIgnoreCase);
+            && final.IdnHost.Equals(UpdateFeed.Host, StringComparison.OrdinalIgnoreCase);
     }
 
     static async Task<UpdateManifest?> TryReadManifestAsync(HttpClient http)
     {
-        using var bodyResponse = await http.GetAsync("https://updates.pdfviewer.example/updates/latest.json");
+        using var bodyResponse = await http.GetAsync(UpdateFeed.ManifestUrl);
         if (!IsDirectFenrinorResponse(bodyResponse))
             return null;
         var body = await bodyResponse.Content.ReadAsByteArrayAsync();
-        using var sigResponse = await http.GetAsync("https://updates.pdfviewer.example/updates/latest.json.sig");
+        using var sigResponse = await http.GetAsync(UpdateFeed.SignatureUrl);
         if (!IsDirectFenrinorResponse(sigResponse))
             return null;
         byte[] signature;
@@ -453,37 +417,56 @@ public sealed partial class MainWindow
         _ = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
     }
 
+    /// <summary>
+    /// Reports a failure to the user in the status line and, when the window still has a
+    /// XAML root, in a dialog.
+    /// </summary>
     async Task ShowFailureAsync(Exception ex)
     {
+        while (ex is AggregateException aggregate && aggregate.InnerException != null)
+            ex = aggregate.InnerException;
+
         if (await PdfViewport.IsDriveGoneAsync(ex))
         {
             switch (await ConfirmAsync(Strings.Get("DriveRemoved"), new TextBlock { Text = Strings.Get("ReconnectDrive") }, Strings.Get("Retry"), Strings.Get("Close")))
             {
-                case ContentDialogResult.Primary: await OpenAsync(); break;
+                case ContentDialogResult.Primary: await PromptOpenPathAsync(); break;
                 case ContentDialogResult.Secondary: await CloseAsync(); break;
             }
             return;
         }
 
-        Status.Text = ex switch
+        string text = ex switch
         {
+            PdfSaveException { SavedWithoutSession: true } => Strings.Get("SaveReopenFailed"),
+            PdfSaveException => Strings.Get("SaveFailed"),
             InvalidDataException { Message: not (null or "") } message => message.Message,
-            PdfStreamException streamFailure => streamFailure.Kind switch
-            {
-                PdfStreamFailure.Locked or PdfStreamFailure.NotFound or PdfStreamFailure.EndOfFile => Strings.Get("DriveRemoved"),
-                PdfStreamFailure.Access => Strings.Get("Access"),
-                PdfStreamFailure.Malformed => Strings.Get("Security"),
-                PdfStreamFailure.Authority or PdfStreamFailure.WriteMismatch => Strings.Get("CloudAuthority"),
-                PdfStreamFailure.ReadOnly => Strings.Get("ReadOnly"),
-                _ => Strings.Get("Io")
-            },
             IOException => Strings.Get("Io"),
             UnauthorizedAccessException => Strings.Get("Access"),
             HttpRequestException => Strings.Get("Network"),
             InvalidDataException or System.Text.Json.JsonException => Strings.Get("Security"),
-            Valnenia.Fenrinor.Pdf.PdfException pf when pf.Code is PdfCode.CubicPath or PdfCode.UnsupportedEncryption or PdfCode.UnsupportedSecurity or PdfCode.EncryptionLimit => Strings.Get("UnsupportedPdf"),
             _ => Strings.Get("Corrupt") + " " + ex.Message
         };
+        Status.Text = text;
+
+        try
+        {
+            if (Root.XamlRoot == null)
+                return;
+
+            await new ContentDialog
+            {
+                Title = ex is PdfSaveException ? Strings.Get("Save") : Strings.Get("Unexpected"),
+                Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, MaxWidth = 360 },
+                CloseButtonText = Strings.Get("Ok"),
+                XamlRoot = Root.XamlRoot,
+            }.ShowAsync();
+        }
+        catch (Exception)
+        {
+            // Another dialog is already open, or the element detached mid-await. The
+            // caption above still states the problem; there is nothing more to do.
+        }
     }
 
     async Task RegisterPdfAsync()
@@ -544,6 +527,109 @@ public sealed partial class MainWindow
 
     async Task<ContentDialogResult> ConfirmAsync(string title, UIElement content) =>
         await ConfirmAsync(title, content, Strings.Get("Ok"), Strings.Get("Cancel"));
+
+    /// <summary>A dialog with two answers; its content is let go afterwards, so that it can be shown again.</summary>
+    async Task<ContentDialogResult> ConfirmAsync(string title, UIElement content, string primary, string secondary)
+    {
+        var dialog = new ContentDialog
+        {
+            Title = title,
+            Content = content,
+            PrimaryButtonText = primary,
+            SecondaryButtonText = secondary,
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = Root.XamlRoot,
+        };
+        try { return await dialog.ShowAsync(); }
+        finally { dialog.Content = null; }
+    }
+
+    /// <summary>Applies the saved settings to the open window: language, texts and cache budgets.</summary>
+    void Reconfigure()
+    {
+        Strings.Use(_settings.Language);
+        ApplyChrome();
+        foreach (var view in Tabs.TabItems.OfType<TabViewItem>().Select(tab => tab.Tag).OfType<PdfViewport>())
+            view.CacheBudget = Math.Max(64, _settings.CacheMb) * 1024L * 1024L;
+    }
+
+    string ActivePath => Active?.Session?.Path ?? "";
+
+    /// <summary>Closes the active tab as its close button does.</summary>
+    async Task CloseAsync()
+    {
+        if (Tabs.SelectedItem is TabViewItem tab) await CloseTabAsync(tab);
+    }
+
+    async void GoTo(int page)
+    {
+        try { if (Active is { } view) await view.GoToAsync(page); }
+        catch (Exception ex) { await ShowFailureAsync(ex); }
+    }
+
+    /// <summary>Shows or hides a layer of the active document and redraws it.</summary>
+    async void ToggleLayer(PdfLayer layer, bool visible)
+    {
+        try
+        {
+            if (Active is not { Session: { } session } view) return;
+            await session.SetLayerVisibleAsync(layer.Name, visible);
+            await view.RefreshAsync();
+        }
+        catch (Exception ex) { await ShowFailureAsync(ex); }
+    }
+
+    /// <summary>Saves an attachment of the active document where the user picks.</summary>
+    async void SaveAttachmentAs(PdfAttachment attachment)
+    {
+        try
+        {
+            if (Active?.Session is not { } session) return;
+            var extension = Path.GetExtension(attachment.Name);
+            if (await PickSaveAsync(extension.Length > 1 ? extension : ".bin") is not { } destination) return;
+            await session.SaveAttachmentAsync(attachment.Index, destination);
+            Status.Text = destination;
+        }
+        catch (Exception ex) { await ShowFailureAsync(ex); }
+    }
+
+    /// <summary>The scheduled update check: CheckForUpdateAsync once at start when updates are
+    /// automatic, and on a timer while the settings ask to keep checking.</summary>
+    static class StartupUpdate
+    {
+        static readonly TimeSpan Interval = TimeSpan.FromHours(24);
+        static MainWindow? _window;
+        static Microsoft.UI.Dispatching.DispatcherQueueTimer? _timer;
+
+        public static void Begin(MainWindow window)
+        {
+            _window = window;
+            if (window._settings.AutoUpdate == "Always") _ = window.CheckForUpdateAsync();
+            Refresh();
+        }
+
+        public static void StartPolling()
+        {
+            if (_window is not { } window || _timer is not null) return;
+            _timer = window.DispatcherQueue.CreateTimer();
+            _timer.Interval = Interval;
+            _timer.Tick += (_, _) => _ = window.CheckForUpdateAsync();
+            _timer.Start();
+        }
+
+        public static void StopPolling()
+        {
+            _timer?.Stop();
+            _timer = null;
+        }
+
+        /// <summary>Applies the saved settings.</summary>
+        public static void Refresh()
+        {
+            if (_window?._settings.EnableAutoUpdateCheckingIndefinitely == true) StartPolling();
+            else StopPolling();
+        }
+    }
 
     async Task<string?> PickSaveAsync(string extension)
     {

@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Valnenia.Fenrinor.Pdf;
+using Valnenia.Fenrinor.Viewer;
 using WinRT.Interop;
 
 namespace Valnenia.Fenrinor;
@@ -25,7 +26,7 @@ public sealed partial class MainWindow : Window
         NumberBox cache = new() { Value = _settings.CacheMb, Minimum = 64, Maximum = 4096 };
         CheckBox night = new() { Content = Strings.Get("Night"), IsChecked = _settings.Night };
         Button register = new() { Content = Strings.Get("Register"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        register.Click += Register_Click;
+        register.Click += RegisterPdf_Click;
 
         Button updates = new() { Content = Strings.Get("CheckUpdates"), HorizontalAlignment = HorizontalAlignment.Stretch };
         updates.Click += CheckUpdates_Click;
@@ -61,42 +62,6 @@ public sealed partial class MainWindow : Window
         SettingsStore.Save(_settings);
     }
 
-    /// <summary>
-    /// Reports a failure to the user in the status line and, when the window still has a
-    /// XAML root, in a dialog.
-    /// </summary>
-    private async Task ShowFailureAsync(Exception error)
-    {
-        while (error is AggregateException aggregate && aggregate.InnerException != null)
-            error = aggregate.InnerException;
-
-        string message = error is PdfSaveException saveError && saveError.SavedWithoutSession
-            ? Strings.Get("SaveReopenFailed")
-            : error is PdfSaveException
-                ? Strings.Get("SaveFailed")
-                : error is IOException ? Strings.Get("Io") : Strings.Get("Unexpected");
-        Status.Text = message;
-
-        try
-        {
-            if (Root.XamlRoot == null)
-                return;
-
-            await new ContentDialog
-            {
-                Title = error is PdfSaveException ? Strings.Get("Save") : Strings.Get("Unexpected"),
-                Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, MaxWidth = 360 },
-                CloseButtonText = Strings.Get("Ok"),
-                XamlRoot = Root.XamlRoot,
-            }.ShowAsync();
-        }
-        catch (Exception)
-        {
-            // Another dialog is already open, or the element detached mid-await. The
-            // caption above still states the problem; there is nothing more to do.
-        }
-    }
-
     private async void Link_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: string uri })
@@ -118,7 +83,7 @@ public sealed partial class MainWindow : Window
     private async void Thumb_ContainerContentChanging(ListViewBase sender, ContainerContentChangingEventArgs args)
     {
         if (args.InRecycleQueue || args.Item is not int page) return;
-        DocumentView? view = Active;
+        PdfViewport? view = Active;
         if (view == null) return;
 
         CancellationToken token = _thumbLifetime?.Token ?? CancellationToken.None;
@@ -154,7 +119,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 RenderedTile tile = await view.ThumbnailAsync(page).ConfigureAwait(false);
-                dispatcher.TryEnqueue(() => { if (image.Tag is int p && p == page && view == Active && !token.IsCancellationRequested) image.Source = tile.ToImage(); });
+                dispatcher.TryEnqueue(() => { if (image.Tag is int p && p == page && view == Active && !token.IsCancellationRequested) image.Source = Bitmap(tile); });
             }
             catch (OperationCanceledException)
             {

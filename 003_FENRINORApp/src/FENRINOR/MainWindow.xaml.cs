@@ -18,23 +18,12 @@ namespace Valnenia.Fenrinor;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>Show a save picker for <paramref name="extension"/> and return the
-    /// chosen path, or null if the user cancelled.</summary>
-    private async Task<string?> PickSaveAsync(string extension)
-    {
-        FileSavePicker picker = new();
-        picker.FileTypeChoices.Add(extension, new List<string>() { extension });
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-        StorageFile? dest = await picker.PickSaveFileAsync();
-        return dest?.Path;
-    }
-
     /// <summary>Refresh the outline, attachments, layers or thumbnails pane —
     /// whichever is open — against the active document. Thumbnails of the same
     /// document only move the highlight; every other case rebuilds the side column.</summary>
     private async Task RefreshSideAsync()
     {
-        DocState? view = Active;
+        PdfViewport? view = Active;
         if (_side == "thumbs" && view?.Session != null && SameThumbs(view))
         {
             HighlightThumb(view.CurrentPage);
@@ -115,31 +104,7 @@ public sealed partial class MainWindow : Window
     /// open the Default apps settings page so the user can pick it.</summary>
     private async Task SetDefaultAppAsync()
     {
-        string exe = Environment.ProcessPath ?? "";
-        if (string.IsNullOrWhiteSpace(exe)) return;
-        string command = "\"" + exe + "\" \"%1\"";
-        string icon = "\"" + exe + "\",0";
-        using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Valnenia.FENRINOR"))
-            key?.SetValue("", "FENRINOR");
-        using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Valnenia.FENRINOR\\shell\\open\\command"))
-            key?.SetValue("", command);
-        using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Valnenia.FENRINOR\\DefaultIcon"))
-            key?.SetValue("", icon);
-        using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\.pdf"))
-            key?.SetValue("", "Valnenia.FENRINOR");
-        using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\.pdf\\OpenWithProgids"))
-            key?.SetValue("Valnenia.FENRINOR", new byte[0], RegistryValueKind.None);
-        using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Applications\\FENRINOR.exe\\shell\\open\\command"))
-            key?.SetValue("", command);
-        using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Valnenia\\FENRINOR\\Capabilities"))
-        {
-            key?.SetValue("ApplicationName", "FENRINOR");
-            key?.SetValue("ApplicationDescription", Strings.Get("Tagline"));
-        }
-        using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Valnenia\\FENRINOR\\Capabilities\\FileAssociations"))
-            key?.SetValue(".pdf", "Valnenia.FENRINOR");
-        using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\RegisteredApplications"))
-            key?.SetValue("FENRINOR", "Software\\Valnenia\\FENRINOR\\Capabilities");
+        if (!RegistrySet.Apply()) return;
         Status.Text = Strings.Get("Registered");
         try
         {

@@ -22,6 +22,7 @@ public sealed partial class MainWindow
     {
         if (_restored) return;
         _restored = true;
+        StartupUpdate.Begin(this);
         bool openedDocs = false;
         try
         {
@@ -119,7 +120,7 @@ public sealed partial class MainWindow
     // One entry point per command identifier -- the palette and the shortcuts dispatch here.
     private Dictionary<string, Func<Task>> BuildActions() => new()
     {
-        ["open"] = () => OpenAsync(),
+        ["open"] = () => PromptOpenPathAsync(),
         ["save"] = () => SaveAsync(saveAs: false),
         ["save-as"] = () => SaveAsync(saveAs: true),
         ["print"] = () => PrintAsync(),
@@ -137,8 +138,8 @@ public sealed partial class MainWindow
         ["move-page-down"] = () => MovePageAsync(1),
         ["night"] = () => ToggleNightAsync(),
         ["continuous"] = () => PersistLayoutAsync(PageViewMode.Continuous),
-        ["single"] = () => PersistLayoutAsync(PageViewMode.SinglePage),
-        ["two"] = () => PersistLayoutAsync(PageViewMode.TwoPages),
+        ["single"] = () => PersistLayoutAsync(PageViewMode.Single),
+        ["two"] = () => PersistLayoutAsync(PageViewMode.TwoUp),
         ["book"] = () => PersistLayoutAsync(PageViewMode.Book),
         ["fullscreen"] = () => { ToggleFullScreen(); return Task.CompletedTask; },
         ["page-up"] = () => NavigatePageAsync(-1),
@@ -147,20 +148,20 @@ public sealed partial class MainWindow
         ["last-page"] = () => NavigatePageAsync(int.MaxValue),
         ["toggle-side"] = () => { ToggleSidePane(); return Task.CompletedTask; },
         ["toggle-comments"] = () => { ToggleCommentsPane(); return Task.CompletedTask; },
-        ["select"] = () => SetToolAsync(ViewerTool.Selection),
+        ["select"] = () => SetToolAsync(ViewerTool.Select),
         ["highlight"] = () => SetAnnotateToolAsync(ViewerTool.Highlight),
         ["underline"] = () => SetAnnotateToolAsync(ViewerTool.Underline),
-        ["strike"] = () => SetAnnotateToolAsync(ViewerTool.Strikethrough),
+        ["strike"] = () => SetAnnotateToolAsync(ViewerTool.Strikeout),
         ["note"] = () => SetAnnotateToolAsync(ViewerTool.Note),
         ["freetext"] = () => SetAnnotateToolAsync(ViewerTool.FreeText),
-        ["pen"] = () => SetAnnotateToolAsync(ViewerTool.Ink),
-        ["sign-draw"] = () => SetAnnotateToolAsync(ViewerTool.Signature),
+        ["pen"] = () => SetAnnotateToolAsync(ViewerTool.Pen),
+        ["sign-draw"] = () => SetAnnotateToolAsync(ViewerTool.SignDraw),
         ["sign-image"] = () => BeginSignImageAsync(),
         ["place-image"] = () => BeginPlaceImageAsync(),
         ["replace-text"] = () => SetModifyToolAsync(ViewerTool.ReplaceText),
         ["redact"] = () => SetModifyToolAsync(ViewerTool.Redact),
         ["delete-page"] = () => DeletePageAsync(),
-        ["merge"] = () => MergeAsync(),
+        ["merge"] = () => AppendDocumentAsync(),
         ["extract"] = () => ExtractAsync(),
         ["insert-image"] = () => InsertImageAsync(),
         ["export-png"] = () => ExportPngAsync(),
@@ -187,18 +188,23 @@ public sealed partial class MainWindow
     private async void Open_Click(object sender, RoutedEventArgs e) => await RunAsync("open");
     private async void Tabs_Add(TabView sender, object args) => await RunAsync("open");
     private async void Support_Click(object sender, RoutedEventArgs e)
-        => await OpenLinkAsync(AppCatalog.Product.PayPalSupportUrl);
+        => await LaunchUri(AppCatalog.Product.PayPalSupportUrl);
 
     private async void Tabs_Close(TabView sender, TabViewTabCloseRequestedEventArgs args)
     {
+        if (args.Item is TabViewItem tab) await CloseTabAsync(tab);
+    }
+
+    private async Task CloseTabAsync(TabViewItem tab)
+    {
         try
         {
-            if (args.Item is not TabViewItem tab || tab.Tag is not PdfViewport view) return;
-            if (!await ConfirmDiscardAsync(view)) return;
+            if (tab.Tag is not PdfViewport view) return;
+            if (!await ConfirmSaveAsync(view)) return;
             if (view.Session is not null) await view.Session.DisposeAsync();
             view.Detach();
-            sender.TabItems.Remove(tab);
-            if (sender.TabItems.Count == 0)
+            Tabs.TabItems.Remove(tab);
+            if (Tabs.TabItems.Count == 0)
             {
                 Empty.Visibility = Visibility.Visible;
                 FillRecentList();
@@ -419,19 +425,6 @@ public sealed partial class MainWindow
         e.DragUIOverride.Caption = Strings.Get("Drop");
     }
 
-    private async void Root_Drop(object sender, DragEventArgs e)
-    {
-        try
-        {
-            if (!e.DataView.Contains(StandardDataFormats.StorageItems)) return;
-            var items = await e.DataView.GetStorageItemsAsync();
-            foreach (var item in items) if (item is StorageFile file) await OpenPathAsync(file.Path);
-        }
-        catch (Exception error) { await ShowFailureAsync(error); }
-    }
-
-    private int _reporting;
-
     public void ReportCrash()
     {
         if (Interlocked.Exchange(ref _reporting, 1) == 1) return;
@@ -453,7 +446,7 @@ public sealed partial class MainWindow
                 if (answer == ContentDialogResult.Primary)
                     await ErrorReporter.SendAsync($"FENRINOR {ProductVersion()}\r\n\r\nminidumps:");
                 else if (answer == ContentDialogResult.Secondary)
-                    await OpenLinkAsync(AppCatalog.Product.PreviewUrl);
+                    await LaunchUri(AppCatalog.Product.PreviewUrl);
             }
             finally { Interlocked.Exchange(ref _reporting, 0); }
         });

@@ -121,7 +121,7 @@ namespace Valnenia.Fenrinor
     {
         public string Theme { get; set; } = "System";
         public string Language { get; set; } = "cs-CZ";
-        public int CacheMb { get; set; } = 512;
+        public long CacheMb { get; set; } = 512;
         public double Zoom { get; set; } = 100;
         public string ZoomMode { get; set; } = "FitWidth";
         public string Layout { get; set; } = "Continuous";
@@ -133,6 +133,30 @@ namespace Valnenia.Fenrinor
         public bool IntroSeen { get; set; }
         public System.Collections.Generic.List<string> Recent { get; set; } = new();
         public System.Collections.Generic.List<string> Session { get; set; } = new();
+        public string Shell { get; set; } = "System";
+        public bool InvertColors { get; set; }
+        public string InvertMode { get; set; } = KnownInvertModes.ExactReversed;
+        public int CropPercent { get; set; }
+        public bool Crop { get; set; }
+        public bool StartBookmark { get; set; }
+        public bool AskFilePermissions { get; set; }
+        public bool RememberThumbSize { get; set; }
+        public bool ThumbsFromStoredFace { get; set; }
+        public bool SmartPanning { get; set; }
+        public bool GrayscaleRender { get; set; }
+        public System.Collections.Generic.List<string> BreadcrumbIgnore { get; set; } = new();
+        public System.Collections.Generic.List<string> JsAllowedDomains { get; set; } = new();
+        public int MaxMemoryMb { get; set; }
+        public string AutoUpdate { get; set; } = "Manual";
+        public bool EnableAutoUpdateCheckingIndefinitely { get; set; }
+        public bool DefaultPdfOffered { get; set; }
+    }
+
+    /// <summary>The two ways night colours can be inverted.</summary>
+    public static class KnownInvertModes
+    {
+        public const string ExactReversed = "ExactReversed";
+        public const string NormalLuminance = "NormalLuminance";
     }
 
     /// <summary>Loads and saves settings.json.</summary>
@@ -152,6 +176,13 @@ namespace Valnenia.Fenrinor
                 return System.Text.Json.JsonSerializer.Deserialize<AppSettings>(System.IO.File.ReadAllText(path)) ?? new AppSettings();
             }
             catch { return new AppSettings(); }
+        }
+
+        /// <summary>The settings file to open in an editor; null while none has been saved.</summary>
+        public static string? PathForOpen()
+        {
+            var path = System.IO.Path.Combine(Folder, "settings.json");
+            return System.IO.File.Exists(path) ? path : null;
         }
 
         public static void Save(AppSettings settings)
@@ -243,6 +274,17 @@ namespace Valnenia.Fenrinor
         };
 
         public static string Language { get; private set; } = "cs-CZ";
+
+        /// <summary>The two languages, in the order the settings list shows them.</summary>
+        public static System.Collections.Generic.IReadOnlyList<System.Globalization.CultureInfo> Cultures { get; } =
+            [new System.Globalization.CultureInfo("cs-CZ"), new System.Globalization.CultureInfo("en-US")];
+
+        /// <summary>A list as one line of a text box: items separated by semicolons.</summary>
+        public static string FormatList(System.Collections.Generic.IEnumerable<string> items) => string.Join("; ", items ?? []);
+
+        /// <summary>The items of a text box's line: separated by semicolons, commas or line breaks.</summary>
+        public static System.Collections.Generic.List<string> ParseStringList(string text) =>
+            [.. (text ?? "").Split([';', ',', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
 
         /// <summary>Selects the UI language; unknown values fall back to Czech.</summary>
         public static void Use(string language) => Language = language == "en-US" ? "en-US" : "cs-CZ";

@@ -209,14 +209,4 @@ public sealed partial class MainWindow : Window
         var file = await picker.PickSingleFileAsync();
         return file?.Path;
     }
-
-    /// <summary>Lets the user pick a save location for a file of the given extension.</summary>
-    private async Task<string?> PickSaveAsync(string extension)
-    {
-        var picker = new Windows.Storage.Pickers.FileSavePicker();
-        picker.FileTypeChoices.Add(extension, [extension]);
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-        var file = await picker.PickSaveFileAsync();
-        return file?.Path;
-    }
 }

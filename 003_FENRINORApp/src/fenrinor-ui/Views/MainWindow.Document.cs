@@ -42,7 +42,7 @@ public sealed partial class MainWindow
         // viewport would either lose the position on every switch or leak metadata between files.
         var view = new Viewer.PdfViewport { CacheBudget = Math.Max(64, _settings.CacheMb) * 1024L * 1024L };
         view.ViewChanged += (_, _) => { RefreshStatus(); SyncToolToggles(); };
-        view.LinkActivated += (_, target) => _ = NavigateLinkAsync(target);
+        view.LinkActivated += (_, target) => _ = LaunchUri(target);
         view.FieldEditRequested += async (_, field) =>
         {
             if (!RequireAnnotate(view) || view.Session is null)
@@ -101,7 +101,7 @@ public sealed partial class MainWindow
         view.ContextMenuRequested += (_, point) => ShowPageContextMenu(view, point);
         view.ViewChanged += async (_, _) =>
         {
-            if (view.Tool is ViewerTool.Highlight or ViewerTool.Underline or ViewerTool.Strike
+            if (view.Tool is ViewerTool.Highlight or ViewerTool.Underline or ViewerTool.Strikeout
                           or ViewerTool.Pen or ViewerTool.SignDraw)
             {
                 EnsureCommentsOpen();
@@ -128,9 +128,9 @@ public sealed partial class MainWindow
 
     private async Task ApplyViewPrefsAsync(Viewer.PdfViewport view)
     {
-        var mode = Enum.TryParse(_settings.Layout, out PageViewMode m) ? m : PageViewMode.ContinuousVertical;
+        var mode = Enum.TryParse(_settings.Layout, out PageViewMode m) ? m : PageViewMode.Continuous;
         await view.SetModeAsync(mode);
-        if (Enum.TryParse(_settings.ZoomMode, out ZoomKind kind) && kind != ZoomKind.Custom)
+        if (Enum.TryParse(_settings.ZoomMode, out ZoomKind kind) && kind != ZoomKind.Percent)
         {
             await view.SetZoomModeAsync(kind);
         }
@@ -288,7 +288,7 @@ public sealed partial class MainWindow
     {
         ViewerTool.Highlight => "Highlight",
         ViewerTool.Underline => "Underline",
-        ViewerTool.Strike => "Strike",
+        ViewerTool.Strikeout => "Strike",
         ViewerTool.Note => "Note",
         ViewerTool.FreeText => "FreeText",
         ViewerTool.Pen => "Pen",
