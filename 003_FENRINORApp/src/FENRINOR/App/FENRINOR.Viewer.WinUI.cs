@@ -233,6 +233,20 @@ namespace Valnenia.Fenrinor
             ["UnsavedTitle"] = "Neuložené změny", ["UnsavedBody"] = "Dokument má neuložené změny. Uložit před zavřením?", ["SaveChanges"] = "Uložit", ["Discard"] = "Neukládat",
             ["FindPrev"] = "Předchozí", ["FindNext"] = "Další", ["CloseFind"] = "Zavřít hledání",
             ["IntroSkip"] = "Přeskočit",
+
+            ["SettingsTitle"] = "Nastavení", ["OpenSettingsFile"] = "Otevřít soubor nastavení", ["ShellHint"] = "Motiv okna se projeví po restartu.",
+            ["ColorNormal"] = "Barvy: normální", ["ColorSmart"] = "Barvy: chytré převrácení", ["ColorContrast"] = "Barvy: vysoký kontrast",
+            ["CropOff"] = "bez ořezu", ["Crop50"] = "lehký ořez", ["Crop60"] = "střední ořez", ["Crop70"] = "silný ořez", ["Crop80"] = "nejsilnější ořez",
+            ["AskRemain"] = "Ptát se před přístupem k souborům", ["Bookmark"] = "Otevírat na poslední pozici", ["ThumbRemember"] = "Pamatovat velikost náhledů",
+            ["FromStoredFace"] = "Náhledy z uloženého vzhledu", ["SmartPan"] = "Chytré posouvání", ["GrayscaleRender"] = "Vykreslovat v odstínech šedi", ["MaxUnlimited"] = "Bez omezení",
+            ["UpdateManual"] = "Aktualizace: ručně", ["UpdateAuto"] = "Aktualizace: automaticky", ["UpdateOff"] = "Aktualizace: vypnuto", ["UpdatePollIndefinitely"] = "Hledat aktualizace průběžně",
+            ["ChecksUpdates"] = "Hledám aktualizace…", ["UpdateBusy"] = "Aktualizace teď není k dispozici", ["NoUpdates"] = "Neaktualizovat", ["Download"] = "Stáhnout", ["Reinstall"] = "Přeinstalovat",
+            ["AlreadyDefault"] = "FENRINOR už je výchozí aplikací pro PDF", ["DefaultDone"] = "FENRINOR je zaregistrovaný — potvrďte ho ve Výchozích aplikacích",
+            ["DefaultKept"] = "Výchozí aplikace zůstala beze změny", ["AssocFailed"] = "Přiřazení souborů .pdf se nepodařilo",
+            ["DriveRemoved"] = "Disk se souborem byl odpojen", ["ReconnectDrive"] = "Připojte disk a zkuste to znovu.", ["Retry"] = "Zkusit znovu", ["Close"] = "Zavřít",
+            ["Access"] = "Přístup k souboru byl odepřen", ["Network"] = "Síť není dostupná", ["Security"] = "Soubor neprošel kontrolou zabezpečení",
+            ["CloudAuthority"] = "Cloudové úložiště soubor nepovolilo", ["ReadOnly"] = "Soubor je jen pro čtení", ["UnsupportedPdf"] = "Tento druh PDF není podporovaný",
+            ["SupportOpenFailed"] = "Odkaz se nepodařilo otevřít. Zkopírujte si ho:", ["CrashSend"] = "Odeslat hlášení", ["CrashIgnore"] = "Ignorovat", ["CrashReport"] = "Nahlásit",
         };
 
         static readonly System.Collections.Generic.Dictionary<string, string> English = new()
@@ -271,6 +285,20 @@ namespace Valnenia.Fenrinor
             ["UnsavedTitle"] = "Unsaved changes", ["UnsavedBody"] = "This document has unsaved changes. Save before closing?", ["SaveChanges"] = "Save", ["Discard"] = "Don't save",
             ["FindPrev"] = "Previous", ["FindNext"] = "Next", ["CloseFind"] = "Close find",
             ["IntroSkip"] = "Skip",
+
+            ["SettingsTitle"] = "Settings", ["OpenSettingsFile"] = "Open the settings file", ["ShellHint"] = "The window theme applies after a restart.",
+            ["ColorNormal"] = "Colours: normal", ["ColorSmart"] = "Colours: smart invert", ["ColorContrast"] = "Colours: high contrast",
+            ["CropOff"] = "no cropping", ["Crop50"] = "light crop", ["Crop60"] = "medium crop", ["Crop70"] = "strong crop", ["Crop80"] = "strongest crop",
+            ["AskRemain"] = "Ask before accessing files", ["Bookmark"] = "Open at the last position", ["ThumbRemember"] = "Remember the thumbnail size",
+            ["FromStoredFace"] = "Thumbnails from the stored appearance", ["SmartPan"] = "Smart panning", ["GrayscaleRender"] = "Render in greyscale", ["MaxUnlimited"] = "Unlimited",
+            ["UpdateManual"] = "Updates: manual", ["UpdateAuto"] = "Updates: automatic", ["UpdateOff"] = "Updates: off", ["UpdatePollIndefinitely"] = "Keep checking for updates",
+            ["ChecksUpdates"] = "Checking for updates…", ["UpdateBusy"] = "No update is available right now", ["NoUpdates"] = "Don't update", ["Download"] = "Download", ["Reinstall"] = "Reinstall",
+            ["AlreadyDefault"] = "FENRINOR is already the default PDF app", ["DefaultDone"] = "FENRINOR is registered — confirm it in Default apps",
+            ["DefaultKept"] = "The default app was left unchanged", ["AssocFailed"] = "Could not register for .pdf files",
+            ["DriveRemoved"] = "The drive holding the file was removed", ["ReconnectDrive"] = "Reconnect the drive and try again.", ["Retry"] = "Retry", ["Close"] = "Close",
+            ["Access"] = "Access to the file was denied", ["Network"] = "The network is unavailable", ["Security"] = "The file failed a security check",
+            ["CloudAuthority"] = "The cloud storage did not allow the file", ["ReadOnly"] = "The file is read-only", ["UnsupportedPdf"] = "This kind of PDF is not supported",
+            ["SupportOpenFailed"] = "The link could not be opened. Copy it:", ["CrashSend"] = "Send report", ["CrashIgnore"] = "Ignore", ["CrashReport"] = "Report",
         };
 
         public static string Language { get; private set; } = "cs-CZ";
