@@ -1591,12 +1591,13 @@ public sealed class DocumentSession : IAsyncDisposable
             detail = "Prázdný obsah podpisu.";
             return SignatureStatus.Unknown;
         }
+        // A detached signature is checked over the bytes its range covers.
+        var signed = Covered(source, range);
         System.Security.Cryptography.Pkcs.SignedCms cms;
         try
         {
-            // A detached signature is checked over the bytes its range covers.
             cms = new System.Security.Cryptography.Pkcs.SignedCms(
-                new System.Security.Cryptography.Pkcs.ContentInfo(Covered(source, range)), detached: true);
+                new System.Security.Cryptography.Pkcs.ContentInfo(signed), detached: true);
             cms.Decode(contents);
             cms.CheckSignature(verifySignatureOnly: true);
         }
@@ -1611,7 +1612,7 @@ public sealed class DocumentSession : IAsyncDisposable
             detail = "Podpis nepokrývá rozsah bajtů dokumentu.";
             return SignatureStatus.Unknown;
         }
-        var covered = HashRanges(source, range, messageDigest.Length);
+        var covered = HashRanges(signed, messageDigest.Length);
         if (covered.Length == 0 || !covered.AsSpan().SequenceEqual(messageDigest))
         {
             detail = "Rozsah bajtů nesedí s otiskem.";
@@ -1635,10 +1636,12 @@ public sealed class DocumentSession : IAsyncDisposable
         var bytes = new List<byte>();
         for (int i = 0; i + 1 < range.Length; i += 2)
         {
-            if (range[i] < 0 || range[i + 1] < 0 || range[i] + (long)range[i + 1] > source.Length)
+            int offset = range[i];
+            int length = range[i + 1];
+            if (offset < 0 || length <= 0 || offset + (long)length > source.Length)
                 return [];
-            var buffer = new byte[range[i + 1]];
-            source.Read(range[i], buffer);
+            var buffer = new byte[length];
+            source.Read(offset, buffer);
             bytes.AddRange(buffer);
         }
         return [.. bytes];
@@ -1682,7 +1685,7 @@ public sealed class DocumentSession : IAsyncDisposable
         return null;
     }
 
-    static byte[] HashRanges(MappedPdfSource source, int[] range, int digestLength)
+    static byte[] HashRanges(byte[] signed, int digestLength)
     {
         var algorithm = digestLength switch
         {
@@ -1691,17 +1694,10 @@ public sealed class DocumentSession : IAsyncDisposable
             64 => System.Security.Cryptography.HashAlgorithmName.SHA512,
             _ => System.Security.Cryptography.HashAlgorithmName.SHA256,
         };
+        if (signed.Length == 0)
+            return [];
         using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(algorithm);
-        for (int i = 0; i + 1 < range.Length; i += 2)
-        {
-            int offset = range[i];
-            int length = range[i + 1];
-            if (offset < 0 || length <= 0 || offset + (long)length > source.Length)
-                return [];
-            var buffer = new byte[length];
-            source.Read(offset, buffer);
-            hash.AppendData(buffer);
-        }
+        hash.AppendData(signed);
         return hash.GetHashAndReset();
     }
 
