@@ -31,16 +31,16 @@ public static class RegistrySet
             if (string.IsNullOrWhiteSpace(exe)) return false;
             string command = "\"" + exe + "\" \"%1\"";
             string icon = "\"" + exe + "\",0";
-            using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Valnenia.FENRINOR"))
+            using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + ProgId))
                 key?.SetValue("", "FENRINOR");
-            using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Valnenia.FENRINOR\\shell\\open\\command"))
+            using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + ProgId + "\\shell\\open\\command"))
                 key?.SetValue("", command);
-            using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Valnenia.FENRINOR\\DefaultIcon"))
+            using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + ProgId + "\\DefaultIcon"))
                 key?.SetValue("", icon);
             using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\.pdf"))
-                key?.SetValue("", "Valnenia.FENRINOR");
+                key?.SetValue("", ProgId);
             using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\.pdf\\OpenWithProgids"))
-                key?.SetValue("Valnenia.FENRINOR", new byte[0], RegistryValueKind.None);
+                key?.SetValue(ProgId, new byte[0], RegistryValueKind.None);
             using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\Applications\\FENRINOR.exe\\shell\\open\\command"))
                 key?.SetValue("", command);
             using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Valnenia\\FENRINOR\\Capabilities"))
@@ -49,7 +49,7 @@ public static class RegistrySet
                 key?.SetValue("ApplicationDescription", Strings.Get("Tagline"));
             }
             using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\Valnenia\\FENRINOR\\Capabilities\\FileAssociations"))
-                key?.SetValue(".pdf", "Valnenia.FENRINOR");
+                key?.SetValue(".pdf", ProgId);
             using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software\\RegisteredApplications"))
                 key?.SetValue("FENRINOR", "Software\\Valnenia\\FENRINOR\\Capabilities");
             return true;
