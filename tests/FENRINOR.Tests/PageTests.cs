@@ -25,7 +25,17 @@ public class PageTests
     {
         await using var session = await OpenTests.Open(TestPdf.Text("A", "B", "C", "D"));
         await session.RotatePageAsync(1, 1);
-        Assert.Equal(new PageGeometry(792, 612, 1), await session.GetPageAsync(1));
+        await using var turnedInFile = await OpenTests.Open(TestPdf.Write([.. TestPdf.TextObjects(["B"], pageExtra: "/Rotate 90")]));
+        foreach (var turned in new[] { session, turnedInFile })
+        {
+            int page = turned == session ? 1 : 0;
+            Assert.Equal(new PageGeometry(612, 792, 1), await turned.GetPageAsync(page));
+            var tile = await turned.RenderPageAsync(page, 0, 1.0, false);
+            Assert.Equal((792, 612), (tile.Width, tile.Height));
+            // "B" at the top left of the upright page now stands down the right-hand side.
+            Assert.Equal(0, RenderTests.Dark(tile, 0, 0, 200, 200));
+            Assert.True(RenderTests.Dark(tile, 792 - 130, 60, 792 - 60, 110) > 50);
+        }
         await session.DeletePageAsync(0);
         Assert.Equal(["B", "C", "D"], await Texts(session));
         await session.MovePageAsync(2, 0);

@@ -640,20 +640,21 @@ public sealed class DocumentSession : IAsyncDisposable
         _openPage = -1;
     }
 
-    PageGeometry ReadGeometry(int index)
+    PageGeometry ReadGeometry(int index) => Geometry(Page(index));
+
+    static PageGeometry Geometry(FpdfPageT page)
     {
-        var page = Page(index);
-        return new PageGeometry(PDFiumCore.fpdfview.FPDF_GetPageWidthF(page),
-            PDFiumCore.fpdfview.FPDF_GetPageHeightF(page),
-            PDFiumCore.fpdf_edit.FPDFPageGetRotation(page));
+        // pdfium's page size already includes the page's /Rotate; the geometry holds the unrotated size.
+        double width = PDFiumCore.fpdfview.FPDF_GetPageWidthF(page);
+        double height = PDFiumCore.fpdfview.FPDF_GetPageHeightF(page);
+        int rotation = PDFiumCore.fpdf_edit.FPDFPageGetRotation(page);
+        return rotation is 1 or 3 ? new PageGeometry(height, width, rotation) : new PageGeometry(width, height, rotation);
     }
 
     RenderedTile RenderTile(TileRequest request)
     {
         var page = PageForPaint(request.PageIndex);
-        var geometry = new PageGeometry(PDFiumCore.fpdfview.FPDF_GetPageWidthF(page),
-            PDFiumCore.fpdfview.FPDF_GetPageHeightF(page),
-            PDFiumCore.fpdf_edit.FPDFPageGetRotation(page));
+        var geometry = Geometry(page);
         int pageRotation = Norm(geometry.Rotation + request.Rotation);
         double pageWidth = pageRotation is 1 or 3 ? geometry.Height : geometry.Width;
         double pageHeight = pageRotation is 1 or 3 ? geometry.Width : geometry.Height;
@@ -680,10 +681,10 @@ public sealed class DocumentSession : IAsyncDisposable
                         | (request.Annotations != false ? FPDF_ANNOT : 0)
                         | (request.ForPrint ? FPDF_PRINTING : 0);
             PDFiumCore.fpdfview.FPDF_RenderPageBitmap(bitmap, page, -originX, -originY, fullWidth, fullHeight,
-                pageRotation, flags);
+                Norm(request.Rotation), flags);
             if (PdfNative.Alive(_form))
                 PDFiumCore.fpdf_formfill.FPDF_FFLDraw(_form, bitmap, page, -originX, -originY,
-                    fullWidth, fullHeight, pageRotation, flags);
+                    fullWidth, fullHeight, Norm(request.Rotation), flags);
             PDFiumCore.fpdfview.FPDFBitmapDestroy(bitmap);
         }
         finally
