@@ -245,7 +245,7 @@ public sealed class PdfViewport : UserControl
         var count = Math.Abs(_focus - _anchor) + 1;
         var quads = await _session.GetRangeQuadsAsync(_selectionPage, start, count, _viewLifetime.Token);
         await _session.AddTextMarkupAsync(_selectionPage, kind, quads, "", _viewLifetime.Token);
-        _generation++; _canvas.Invalidate();
+        await RefreshAsync();
     }
 
     public async Task AddNoteAsync(double x, double y, string text)
@@ -253,7 +253,7 @@ public sealed class PdfViewport : UserControl
         if (_session is null) return;
         var p = ScreenToPdf(_page, x, y);
         await _session.AddNoteAsync(_page, p.X, p.Y, text, _viewLifetime.Token);
-        _generation++; _canvas.Invalidate();
+        await RefreshAsync();
     }
     public async Task AddFreeTextAsync(double x, double y, string text)
     {
@@ -261,7 +261,7 @@ public sealed class PdfViewport : UserControl
         var p = ScreenToPdf(_page, x, y);
         var r = new PdfRect(p.X, p.Y - 18, p.X + 180, p.Y);
         await _session.AddFreeTextAsync(_page, r, text, _viewLifetime.Token);
-        _generation++; _canvas.Invalidate();
+        await RefreshAsync();
     }
 
     public async Task<RenderedTile> ThumbnailAsync(int page)
@@ -571,7 +571,7 @@ public sealed class PdfViewport : UserControl
         if (UsesInkGesture(Tool)) { _ink.Clear(); _ink.Add(ScreenToPdf(page, point.X, point.Y)); _dragging = true; return; }
         if (UsesRectGesture(Tool)) { _rectStart = _rectEnd = ScreenToPdf(page, point.X, point.Y); _rectDragging = true; _dragging = true; return; }
         if (Tool is ViewerTool.FreeText or ViewerTool.Note) { TextRequested?.Invoke(this, point); return; }
-        _dragging = true;
+        _dragging = true; _anchor = _focus = _selectionPage = -1; _selectionQuads.Clear();
         _ = HitAsync(page, point, true);
     }
 
@@ -603,7 +603,7 @@ public sealed class PdfViewport : UserControl
         if (Tool == ViewerTool.Pen && _ink.Count > 1)
         {
             await _session.AddInkAsync(_page, _ink.ToArray(), _viewLifetime.Token);
-            _ink.Clear(); _generation++; _canvas.Invalidate(); ViewChanged?.Invoke(this, EventArgs.Empty);
+            _ink.Clear(); await RefreshAsync();
             return;
         }
         if (Tool == ViewerTool.SignDraw && _ink.Count > 1)
@@ -611,7 +611,7 @@ public sealed class PdfViewport : UserControl
             double x0 = _ink.Min(p => p.X), y0 = _ink.Min(p => p.Y), x1 = _ink.Max(p => p.X), y1 = _ink.Max(p => p.Y);
             var rect = new PdfRect(x0 - 2, y0 - 2, x1 + 2, y1 + 2);
             await _session.AddSignatureAppearanceAsync(_page, rect, _ink.ToArray(), null, _viewLifetime.Token);
-            _ink.Clear(); _generation++; _canvas.Invalidate(); ViewChanged?.Invoke(this, EventArgs.Empty);
+            _ink.Clear(); await RefreshAsync();
             return;
         }
         if (Tool is ViewerTool.Highlight or ViewerTool.Underline or ViewerTool.Strikeout && HasSelection)
@@ -619,8 +619,9 @@ public sealed class PdfViewport : UserControl
             await ApplyMarkupAsync();
             return;
         }
-        if (!HasSelection && await ActivateLinkAsync(point)) return;
-        if (!HasSelection) await EditFieldAsync(point);
+        bool click = !HasSelection || _anchor == _focus;
+        if (click && await ActivateLinkAsync(point)) return;
+        if (click) await EditFieldAsync(point);
     }
 
     private async Task HitAsync(int page, Point point, bool setAnchor)
@@ -676,7 +677,7 @@ public sealed class PdfViewport : UserControl
                 if (field.Kind is 2 or 3)
                 {
                     await _session.ToggleFieldAsync(page, pdf.X, pdf.Y, _viewLifetime.Token);
-                    _generation++; _canvas.Invalidate();
+                    await RefreshAsync();
                 }
                 else FieldEditRequested?.Invoke(this, field);
                 return;
