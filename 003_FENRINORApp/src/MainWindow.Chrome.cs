@@ -46,15 +46,17 @@ public sealed partial class MainWindow
     private async void AppWindow_Closing(AppWindow sender, AppWindowClosingEventArgs args)
     {
         args.Cancel = true;
-        foreach (var tab in Tabs.TabItems.OfType<TabViewItem>().ToList())
+        var tabs = Tabs.TabItems.OfType<TabViewItem>().ToList();
+        foreach (var tab in tabs)
+            if (tab.Tag is PdfViewport view && !await ConfirmSaveAsync(view)) return; // user cancelled: window stays open
+        RememberSession();
+        foreach (var tab in tabs)
         {
             if (tab.Tag is not PdfViewport view) continue;
-            if (!await ConfirmSaveAsync(view)) return; // user cancelled: window stays open
             if (view.Session != null) await view.Session.DisposeAsync();
             view.Detach();
             Tabs.TabItems.Remove(tab);
         }
-        RememberSession();
         AppWindow.Closing -= AppWindow_Closing;
         Close();
     }

@@ -87,7 +87,7 @@ namespace Valnenia.Fenrinor
                 try { System.Runtime.InteropServices.Marshal.Copy(tile.Bgra, 0, data.Scan0, Math.Min(tile.Bgra.Length, Math.Abs(data.Stride) * tile.Height)); }
                 finally { bitmap.UnlockBits(data); }
                 var area = args.MarginBounds;
-                var scale = fitPage ? Math.Min((float)area.Width / bitmap.Width, (float)area.Height / bitmap.Height) : 1;
+                var scale = fitPage ? Math.Min((float)area.Width / bitmap.Width, (float)area.Height / bitmap.Height) : 100f / 300; // pages come at 300 dpi; the page's units are hundredths of an inch
                 var width = bitmap.Width * scale;
                 var height = bitmap.Height * scale;
                 args.Graphics.DrawImage(bitmap, area.Left, area.Top, width, height);
@@ -245,7 +245,6 @@ namespace Valnenia.Fenrinor
             ["DefaultKept"] = "Výchozí aplikace zůstala beze změny", ["AssocFailed"] = "Přiřazení souborů .pdf se nepodařilo",
             ["DriveRemoved"] = "Disk se souborem byl odpojen", ["ReconnectDrive"] = "Připojte disk a zkuste to znovu.", ["Retry"] = "Zkusit znovu", ["Close"] = "Zavřít",
             ["Access"] = "Přístup k souboru byl odepřen", ["Network"] = "Síť není dostupná", ["Security"] = "Soubor neprošel kontrolou zabezpečení",
-            ["CloudAuthority"] = "Cloudové úložiště soubor nepovolilo", ["ReadOnly"] = "Soubor je jen pro čtení", ["UnsupportedPdf"] = "Tento druh PDF není podporovaný",
             ["SupportOpenFailed"] = "Odkaz se nepodařilo otevřít. Zkopírujte si ho:", ["CrashSend"] = "Odeslat hlášení", ["CrashIgnore"] = "Ignorovat", ["CrashReport"] = "Nahlásit",
         };
 
@@ -297,7 +296,6 @@ namespace Valnenia.Fenrinor
             ["DefaultKept"] = "The default app was left unchanged", ["AssocFailed"] = "Could not register for .pdf files",
             ["DriveRemoved"] = "The drive holding the file was removed", ["ReconnectDrive"] = "Reconnect the drive and try again.", ["Retry"] = "Retry", ["Close"] = "Close",
             ["Access"] = "Access to the file was denied", ["Network"] = "The network is unavailable", ["Security"] = "The file failed a security check",
-            ["CloudAuthority"] = "The cloud storage did not allow the file", ["ReadOnly"] = "The file is read-only", ["UnsupportedPdf"] = "This kind of PDF is not supported",
             ["SupportOpenFailed"] = "The link could not be opened. Copy it:", ["CrashSend"] = "Send report", ["CrashIgnore"] = "Ignore", ["CrashReport"] = "Report",
         };
 
