@@ -13,6 +13,8 @@ namespace Valnenia.Fenrinor
     /// <summary>Prints rendered pages through the Windows Forms print dialog on a separate STA thread, disabling the owner window meanwhile.</summary>
     static class PdfPrint
     {
+        public const int Dpi = 300; // pages are rendered for the sheet at this resolution
+
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         static extern bool EnableWindow(nint hWnd, bool enable);
 
@@ -87,7 +89,7 @@ namespace Valnenia.Fenrinor
                 try { System.Runtime.InteropServices.Marshal.Copy(tile.Bgra, 0, data.Scan0, Math.Min(tile.Bgra.Length, Math.Abs(data.Stride) * tile.Height)); }
                 finally { bitmap.UnlockBits(data); }
                 var area = args.MarginBounds;
-                var scale = fitPage ? Math.Min((float)area.Width / bitmap.Width, (float)area.Height / bitmap.Height) : 100f / 300; // pages come at 300 dpi; the page's units are hundredths of an inch
+                var scale = fitPage ? Math.Min((float)area.Width / bitmap.Width, (float)area.Height / bitmap.Height) : 100f / Dpi; // the page's units are hundredths of an inch
                 var width = bitmap.Width * scale;
                 var height = bitmap.Height * scale;
                 args.Graphics.DrawImage(bitmap, area.Left, area.Top, width, height);

@@ -391,7 +391,7 @@ public sealed partial class MainWindow
         var session = view.Session!;
         var owner = WinRT.Interop.WindowNative.GetWindowHandle(this);
         var queue = DispatcherQueue;
-        const double printZoom = 300.0 / 72;
+        const double printZoom = PdfPrint.Dpi / 72.0;
         await Task.Run(() => PdfPrint.Run(
             Path.GetFileName(session.Path), pages,
             page =>
