@@ -81,6 +81,7 @@ namespace PDFiumCore
         [DllImport(Lib)] public static extern IntPtr FPDF_CreateNewDocument();
         [DllImport(Lib)] public static extern IntPtr FPDFPage_New(IntPtr document, int index, double width, double height);
         [DllImport(Lib)] public static extern void FPDFPage_Delete(IntPtr document, int index);
+        [DllImport(Lib)] public static extern int FPDF_MovePages(IntPtr document, int* indices, CULong length, int destination);
         [DllImport(Lib)] public static extern int FPDFPage_GetRotation(IntPtr page);
         [DllImport(Lib)] public static extern void FPDFPage_SetRotation(IntPtr page, int rotate);
         [DllImport(Lib)] public static extern void FPDFPage_InsertObject(IntPtr page, IntPtr obj);
@@ -293,6 +294,10 @@ namespace PDFiumCore
         public static FpdfPageT FPDFPageNew(FpdfDocumentT document, int index, double width, double height)
             => new(Pdfium.FPDFPage_New(Of(document), index, width, height));
         public static void FPDFPageDelete(FpdfDocumentT document, int index) => Pdfium.FPDFPage_Delete(Of(document), index);
+        public static int FPDF_MovePages(FpdfDocumentT document, ref int indices, uint length, int destination)
+        {
+            fixed (int* pages = &indices) return Pdfium.FPDF_MovePages(Of(document), pages, Pdfium.L(length), destination);
+        }
         public static int FPDFPageGetRotation(FpdfPageT page) => Pdfium.FPDFPage_GetRotation(Of(page));
         public static void FPDFPageSetRotation(FpdfPageT page, int rotate) => Pdfium.FPDFPage_SetRotation(Of(page), rotate);
         public static void FPDFPageInsertObject(FpdfPageT page, FpdfPageobjectT obj) => Pdfium.FPDFPage_InsertObject(Of(page), Of(obj));

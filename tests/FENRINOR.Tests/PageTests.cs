@@ -23,7 +23,13 @@ public class PageTests
     [Fact]
     public async Task PagesAreRotatedDeletedAndMoved()
     {
-        await using var session = await OpenTests.Open(TestPdf.Text("A", "B", "C", "D"));
+        // Objects 4 to 10 are the pages; 12 and 13 an outline entry that points at "D".
+        var objects = TestPdf.TextObjects(["A", "B", "C", "D"], "/Outlines 12 0 R");
+        objects.Add("<< /Type /Outlines /First 13 0 R /Last 13 0 R /Count 1 >>");
+        objects.Add("<< /Title (Last) /Parent 12 0 R /Dest [10 0 R /Fit] >>");
+        var path = TestPdf.Write([.. objects]);
+        var original = File.ReadAllBytes(path);
+        await using var session = await OpenTests.Open(path);
         await session.RotatePageAsync(1, 1);
         await using var turnedInFile = await OpenTests.Open(TestPdf.Write([.. TestPdf.TextObjects(["B"], pageExtra: "/Rotate 90")]));
         foreach (var turned in new[] { session, turnedInFile })
@@ -41,12 +47,22 @@ public class PageTests
         await session.MovePageAsync(2, 0);
         Assert.Equal(["D", "B", "C"], await Texts(session));
         Assert.Equal(1, (await session.GetPageAsync(1)).Rotation);
+        // The move is an unsaved edit of the whole document: the file waits for a save, the outline follows the page.
+        Assert.Equal(original, File.ReadAllBytes(path));
+        var last = Assert.Single(await session.GetOutlineAsync());
+        Assert.Equal(("Last", 0), (last.Title, last.PageIndex));
+        await session.SaveAsync(path, true);
+        await using var saved = await OpenTests.Open(path);
+        Assert.Equal(["D", "B", "C"], await Texts(saved));
+        Assert.Equal(0, Assert.Single(await saved.GetOutlineAsync()).PageIndex);
     }
 
     [Fact]
     public async Task ExtractWritesTheChosenPagesAndMergeAppendsAnotherFile()
     {
-        await using var session = await OpenTests.Open(TestPdf.Text("A", "B", "C"));
+        var path = TestPdf.Text("A", "B", "C");
+        var original = File.ReadAllBytes(path);
+        await using var session = await OpenTests.Open(path);
         var extracted = TestPdf.NewPath();
         await session.ExtractPagesAsync([2, 0], extracted);
         await using (var part = await OpenTests.Open(extracted))
@@ -54,6 +70,7 @@ public class PageTests
         Assert.Equal(3, session.PageCount);
         await session.MergeAsync(TestPdf.Text("X", "Y"), null);
         Assert.Equal(["A", "B", "C", "X", "Y"], await Texts(session));
+        Assert.Equal(original, File.ReadAllBytes(path));
         var locked = TestPdf.Qpdf(TestPdf.Text("Z"), "--encrypt", "user", "owner", "256", "--");
         var refused = await Assert.ThrowsAsync<PdfOpenException>(() => session.MergeAsync(locked, null));
         Assert.Equal(PdfOpenError.PasswordRequired, refused.Error);

@@ -10,8 +10,9 @@ public class SignatureTests
 {
     const string Range = "[0000000000 0000000000 0000000000 0000000000]";
 
-    /// <summary>A PDF signed by a self-signed certificate over its byte range, which starts at <paramref name="first"/>.</summary>
-    static string Signed(int first = 0, bool tamper = false)
+    /// <summary>A PDF signed by a self-signed certificate over its byte range, which starts at <paramref name="first"/>;
+    /// <paramref name="appended"/> is written after the signed bytes.</summary>
+    static string Signed(int first = 0, bool tamper = false, string appended = "")
     {
         var objects = TestPdf.TextObjects(["Hello"], "/AcroForm << /Fields [6 0 R] /SigFlags 3 >>", "/Annots [6 0 R]");
         objects.Add("<< /Type /Annot /Subtype /Widget /FT /Sig /T (Sig1) /V 7 0 R /Rect [0 0 0 0] /P 4 0 R /F 132 >>");
@@ -32,7 +33,7 @@ public class SignatureTests
         Encoding.Latin1.GetBytes(Convert.ToHexString(cms.Encode())).CopyTo(pdf, open + 1);
         if (tamper) pdf[text.IndexOf("(Hello)", StringComparison.Ordinal) + 1] = (byte)'J';
         var path = TestPdf.NewPath();
-        File.WriteAllBytes(path, pdf);
+        File.WriteAllBytes(path, [.. pdf, .. Encoding.Latin1.GetBytes(appended)]);
         return path;
     }
 
@@ -50,5 +51,6 @@ public class SignatureTests
         Assert.Equal((SignatureStatus.Untrusted, "CN=FENRINOR test"), (good.Status, good.Detail));
         Assert.Equal(SignatureStatus.Invalid, (await Only(Signed(tamper: true))).Status);
         Assert.Equal(SignatureStatus.Unknown, (await Only(Signed(first: 1))).Status);
+        Assert.Equal(SignatureStatus.Unknown, (await Only(Signed(appended: "% edited after signing\n%%EOF\n"))).Status);
     }
 }

@@ -1333,13 +1333,8 @@ public sealed class DocumentSession : IAsyncDisposable
     {
         DiscardPaintPage();
         ClosePage();
-        var output = PDFiumCore.fpdf_edit.FPDF_CreateNewDocument();
         if (order.Length != 0)
-            PDFiumCore.fpdf_ppo.FPDF_ImportPagesByIndex(output, _document, ref order[0],
-                (uint)order.Length, 0);
-        var bytes = SaveBytes(output, FPDF_NO_INCREMENTAL);
-        PDFiumCore.fpdfview.FPDF_CloseDocument(output);
-        ReplacePathBytes(Path, bytes, _password);
+            PDFiumCore.fpdf_edit.FPDF_MovePages(_document, ref order[0], (uint)order.Length, 0);
     }
 
     void Merge(string otherPath, string password)
@@ -1353,17 +1348,11 @@ public sealed class DocumentSession : IAsyncDisposable
         try
         {
             int otherPages = PDFiumCore.fpdfview.FPDF_GetPageCount(other);
-            var ours = Enumerable.Range(0, PageCount).ToArray();
             var theirs = Enumerable.Range(0, otherPages).ToArray();
-            var output = PDFiumCore.fpdf_edit.FPDF_CreateNewDocument();
-            PDFiumCore.fpdf_ppo.FPDF_ImportPagesByIndex(output, _document, ref ours[0],
-                (uint)ours.Length, 0);
             if (theirs.Length != 0)
-                PDFiumCore.fpdf_ppo.FPDF_ImportPagesByIndex(output, other, ref theirs[0],
+                PDFiumCore.fpdf_ppo.FPDF_ImportPagesByIndex(_document, other, ref theirs[0],
                     (uint)theirs.Length, PageCount);
-            var bytes = SaveBytes(output, FPDF_NO_INCREMENTAL);
-            PDFiumCore.fpdfview.FPDF_CloseDocument(output);
-            ReplacePathBytes(Path, bytes, _password);
+            PageCount = PDFiumCore.fpdfview.FPDF_GetPageCount(_document);
         }
         finally
         {
@@ -1608,7 +1597,7 @@ public sealed class DocumentSession : IAsyncDisposable
             return SignatureStatus.Invalid;
         }
         var messageDigest = MessageDigest(cms);
-        if (messageDigest is null || !CoversFromStart(range))
+        if (messageDigest is null || !CoversFromStart(range, source.Length))
         {
             detail = "Podpis nepokrývá rozsah bajtů dokumentu.";
             return SignatureStatus.Unknown;
@@ -1648,9 +1637,10 @@ public sealed class DocumentSession : IAsyncDisposable
         return [.. bytes];
     }
 
-    static bool CoversFromStart(int[] range)
+    static bool CoversFromStart(int[] range, long fileLength)
     {
-        if (range.Length < 4 || range.Length % 2 != 0 || range[0] != 0)
+        if (range.Length < 4 || range.Length % 2 != 0 || range[0] != 0
+            || range[^2] + (long)range[^1] != fileLength)
             return false;
         for (int i = 2; i + 1 < range.Length; i += 2)
         {
