@@ -508,6 +508,8 @@ public sealed partial class MainWindow
             _ = Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:defaultapps"));
         }
         catch (OperationCanceledException) { Status.Text = Strings.Get("DefaultKept"); }
+        // ERROR_CANCELLED: the elevation prompt was declined.
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) { Status.Text = Strings.Get("DefaultKept"); }
         catch (InvalidOperationException ex) { Status.Text = ex.Message; }
         catch (Exception ex) { await ShowFailureAsync(ex); }
     }
