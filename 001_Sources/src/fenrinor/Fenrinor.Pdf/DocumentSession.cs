@@ -1361,30 +1361,6 @@ public sealed class DocumentSession : IAsyncDisposable
         }
     }
 
-    void ReplacePathBytes(string dest, byte[] bytes, string reopenPassword)
-    {
-        string temp = dest + ".fenrinor-tmp";
-        try
-        {
-            File.WriteAllBytes(temp, bytes);
-            CloseHandles();
-            try
-            {
-                File.Move(temp, dest, overwrite: true);
-            }
-            catch
-            {
-                TryReopen(dest, reopenPassword);
-                throw;
-            }
-            OpenSaved(dest, reopenPassword);
-        }
-        finally
-        {
-            TryDelete(temp);
-        }
-    }
-
     void InsertImageAsNewPage(string imagePath)
     {
         using var image = Image.FromFile(imagePath);
