@@ -1573,7 +1573,7 @@ public sealed class DocumentSession : IAsyncDisposable
             return SignatureStatus.Invalid;
         }
         var messageDigest = MessageDigest(cms);
-        if (messageDigest is null || !CoversFromStart(range, source.Length))
+        if (messageDigest is null || !CoversStartToEnd(range, source.Length))
         {
             detail = "Podpis nepokrývá rozsah bajtů dokumentu.";
             return SignatureStatus.Unknown;
@@ -1613,7 +1613,7 @@ public sealed class DocumentSession : IAsyncDisposable
         return [.. bytes];
     }
 
-    static bool CoversFromStart(int[] range, long fileLength)
+    static bool CoversStartToEnd(int[] range, long fileLength)
     {
         if (range.Length < 4 || range.Length % 2 != 0 || range[0] != 0
             || range[^2] + (long)range[^1] != fileLength)
