@@ -7,7 +7,7 @@ namespace FENRINOR.Tests;
 /// <summary>The program's assembly starts the Windows App SDK when it loads, so its files are checked as text here.</summary>
 public class ProgramFilesTests
 {
-    static readonly string App = Path.Combine(Root(), "003_FENRINORApp");
+    static readonly string App = Path.Combine(Root(), "src", "Valnenia.Fenrinor");
 
     static string Root()
     {
@@ -16,7 +16,7 @@ public class ProgramFilesTests
         return folder.FullName;
     }
 
-    static string Source(string path) => File.ReadAllText(Path.Combine(App, "src", path));
+    static string Source(string path) => File.ReadAllText(Path.Combine(App, path));
 
     [Fact]
     public void EveryElementThatConnectWiresIsInTheMarkupWithItsNameAndType()
@@ -43,7 +43,7 @@ public class ProgramFilesTests
     [Fact]
     public void EveryKeyTheProgramLooksUpIsInBothLanguages()
     {
-        var strings = Source("FENRINOR/App/FENRINOR.Viewer.WinUI.cs");
+        var strings = Source("PdfPrint.cs");
         HashSet<string> Keys(string from, string to)
         {
             int start = strings.IndexOf(from, StringComparison.Ordinal);
@@ -51,7 +51,7 @@ public class ProgramFilesTests
         }
         var czech = Keys("Czech = new()", "English = new()");
         var english = Keys("English = new()", "public static string Language");
-        var code = string.Join("\n", Directory.EnumerateFiles(Path.Combine(App, "src"), "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText));
+        var code = string.Join("\n", Directory.EnumerateFiles(App, "*.cs").Select(File.ReadAllText));
         var wanted = new HashSet<string>(Enum.GetNames<PdfOpenError>());
         foreach (var pattern in new[]
         {
