@@ -43,7 +43,7 @@ public class ProgramFilesTests
     [Fact]
     public void EveryKeyTheProgramLooksUpIsInBothLanguages()
     {
-        var strings = Source("PdfPrint.cs");
+        var strings = Source("Strings.cs");
         HashSet<string> Keys(string from, string to)
         {
             int start = strings.IndexOf(from, StringComparison.Ordinal);
