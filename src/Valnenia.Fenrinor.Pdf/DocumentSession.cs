@@ -535,9 +535,9 @@ public sealed class DocumentSession : IAsyncDisposable
             _source = null;
             throw new PdfOpenException(error switch
             {
-                2 => PdfOpenError.Io,
-                4 when password is null => PdfOpenError.PasswordRequired,
-                4 => PdfOpenError.WrongPassword,
+                PdfNative.ErrFile => PdfOpenError.Io,
+                PdfNative.ErrPassword when password is null => PdfOpenError.PasswordRequired,
+                PdfNative.ErrPassword => PdfOpenError.WrongPassword,
                 _ => PdfOpenError.Corrupt,
             });
         }
@@ -674,11 +674,11 @@ public sealed class DocumentSession : IAsyncDisposable
         var pin = GCHandle.Alloc(bytes, GCHandleType.Pinned);
         try
         {
-            var bitmap = PDFiumCore.fpdfview.FPDFBitmapCreateEx(width, height, 4,
+            var bitmap = PDFiumCore.fpdfview.FPDFBitmapCreateEx(width, height, PdfNative.BitmapBgra,
                 pin.AddrOfPinnedObject(), stride);
             PDFiumCore.fpdfview.FPDFBitmapFillRect(bitmap, 0, 0, width, height, 0xFFFFFFFFU);
             int flags = FPDF_LCD_TEXT
-                        | (request.Annotations != false ? FPDF_ANNOT : 0)
+                        | (request.Annotations ? FPDF_ANNOT : 0)
                         | (request.ForPrint ? FPDF_PRINTING : 0);
             PDFiumCore.fpdfview.FPDF_RenderPageBitmap(bitmap, page, -originX, -originY, fullWidth, fullHeight,
                 Norm(request.Rotation), flags);
@@ -1019,7 +1019,7 @@ public sealed class DocumentSession : IAsyncDisposable
             int moved = order[from];
             order.RemoveAt(from);
             order.Insert(Math.Clamp(to, 0, order.Count), moved);
-            Rewrite([.. order]);
+            Reorder([.. order]);
             MarkDirty();
             return PageCount;
         }, cancellationToken);
@@ -1248,7 +1248,7 @@ public sealed class DocumentSession : IAsyncDisposable
                 PDFiumCore.fpdf_edit.FPDFPathLineTo(path, (float)inkPoints[i].X, (float)inkPoints[i].Y);
             PDFiumCore.fpdf_edit.FPDFPageObjSetStrokeColor(path, 13, 71, 161, 255);
             PDFiumCore.fpdf_edit.FPDFPageObjSetStrokeWidth(path, 1.5f);
-            PDFiumCore.fpdf_edit.FPDFPathSetDrawMode(path, 0, 1);
+            PDFiumCore.fpdf_edit.FPDFPathSetDrawMode(path, PdfNative.FillModeNone, 1);
             PDFiumCore.fpdf_annot.FPDFAnnotAppendObject(annot, path);
         }
         PDFiumCore.fpdf_annot.FPDFPageCloseAnnot(annot);
@@ -1329,7 +1329,7 @@ public sealed class DocumentSession : IAsyncDisposable
         return index;
     }
 
-    void Rewrite(int[] order)
+    void Reorder(int[] order)
     {
         DiscardPaintPage();
         ClosePage();
@@ -1343,7 +1343,7 @@ public sealed class DocumentSession : IAsyncDisposable
         using var source = MappedPdfSource.Open(otherPath);
         var other = PDFiumCore.fpdfview.FPDF_LoadCustomDocument(source.Access, password ?? "");
         if (!PdfNative.Alive(other))
-            throw new PdfOpenException(PDFiumCore.fpdfview.FPDF_GetLastError() == 4
+            throw new PdfOpenException(PDFiumCore.fpdfview.FPDF_GetLastError() == PdfNative.ErrPassword
                 ? PdfOpenError.PasswordRequired : PdfOpenError.Corrupt);
         try
         {
@@ -1474,7 +1474,7 @@ public sealed class DocumentSession : IAsyncDisposable
                 continue;
             var contents = SignatureBytes(signature);
             var range = SignatureRange(signature);
-            string reason = SignatureText(signature);
+            string reason = SignatureReason(signature);
             string time = SignatureTime(signature);
             string filter = SignatureFilter(signature);
             var status = Verify(contents, range, _source, out string detail);
@@ -1510,7 +1510,7 @@ public sealed class DocumentSession : IAsyncDisposable
         return count == 0 || count > (uint)values.Length ? [] : values[..(int)count];
     }
 
-    static string SignatureText(FpdfSignatureT signature)
+    static string SignatureReason(FpdfSignatureT signature)
     {
         uint length = PDFiumCore.fpdf_signature.FPDFSignatureObjGetReason(signature, IntPtr.Zero, 0);
         if (length <= 2)

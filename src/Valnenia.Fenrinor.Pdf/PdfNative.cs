@@ -113,11 +113,7 @@ internal static class PdfNative
 
     public static PdfRect Normalize(double left, double top, double right, double bottom)
     {
-        var minimumLeft = Math.Min(left, right);
-        var maximumRight = Math.Max(left, right);
-        var minimumTop = Math.Min(top, bottom);
-        var maximumBottom = Math.Max(top, bottom);
-        return new PdfRect(minimumLeft, minimumTop, maximumRight, maximumBottom);
+        return new PdfRect(Math.Min(left, right), Math.Min(top, bottom), Math.Max(left, right), Math.Max(top, bottom));
     }
 
     public static FS_RECTF_ Rect(PdfRect rect) => new()
