@@ -109,10 +109,10 @@ public sealed class PdfViewport : UserControl
         get
         {
             if (_selectionQuads.Count == 0) return null;
-            var left = _selectionQuads[0];
+            var bounds = _selectionQuads[0];
             foreach (var q in _selectionQuads)
-                left = new PdfRect(Math.Min(left.Left, q.Left), Math.Min(left.Bottom, q.Bottom), Math.Max(left.Right, q.Right), Math.Max(left.Top, q.Top));
-            return left;
+                bounds = new PdfRect(Math.Min(bounds.Left, q.Left), Math.Min(bounds.Bottom, q.Bottom), Math.Max(bounds.Right, q.Right), Math.Max(bounds.Top, q.Top));
+            return bounds;
         }
     }
 
@@ -407,9 +407,8 @@ public sealed class PdfViewport : UserControl
             if (_cache.TryGet(key, out var bitmap)) drawing.DrawImage(bitmap, dest);
             else
             {
-                if (!TryOlder(box, column, row, dest, drawing))
-                    Request(key, pixelsPerPoint, column, row, 1024);
-                else Request(key, pixelsPerPoint, column, row, 1024);
+                TryOlder(box, column, row, dest, drawing);
+                Request(key, pixelsPerPoint, column, row, 1024);
             }
         }
     }
@@ -444,8 +443,7 @@ public sealed class PdfViewport : UserControl
                 try
                 {
                     if (generation != _generation || _canvas.Device is null || rendered.Width < 1 || rendered.Height < 1) return;
-                    var data = rendered.Bgra;
-                    var bitmap = CanvasBitmap.CreateFromBytes(_canvas, data, rendered.Width, rendered.Height, Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized);
+                    var bitmap = CanvasBitmap.CreateFromBytes(_canvas, rendered.Bgra, rendered.Width, rendered.Height, Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized);
                     _cache.Put(key, bitmap, rendered.Width * rendered.Height * 4);
                     _canvas.Invalidate();
                 }
@@ -473,7 +471,7 @@ public sealed class PdfViewport : UserControl
     private void DrawInk(CanvasDrawingSession drawing, PageBox box)
     {
         var pageHeight = PageLayout.DisplayPoints(_pages[box.Index], _rotation).Height;
-        var scale = _zoom / 100 * (96.0 / 72);
+        var scale = _zoom / 100 * PageLayout.PointToDip;
         var color = Windows.UI.Color.FromArgb(220, 0, 255, 136);
         for (var i = 1; i < _ink.Count; i++)
         {
@@ -495,7 +493,7 @@ public sealed class PdfViewport : UserControl
         var box = _boxes.FirstOrDefault(item => item.Index == page);
         if (box.Width <= 0) return Task.CompletedTask;
         var pageHeight = PageLayout.DisplayPoints(_pages[page], _rotation).Height;
-        var scale = _zoom / 100 * (96.0 / 72);
+        var scale = _zoom / 100 * PageLayout.PointToDip;
         var x = box.X + rect.Left * scale;
         var y = box.Y + (pageHeight - rect.Top) * scale;
         var width = Math.Max(1, rect.Width * scale);
@@ -538,7 +536,7 @@ public sealed class PdfViewport : UserControl
     {
         if (_pages.Count <= box.Index) return;
         var pageHeight = PageLayout.DisplayPoints(_pages[box.Index], _rotation).Height;
-        var scale = _zoom / 100 * (96.0 / 72);
+        var scale = _zoom / 100 * PageLayout.PointToDip;
         foreach (var q in quads)
         {
             var left = box.X + q.Left * scale;
@@ -695,7 +693,7 @@ public sealed class PdfViewport : UserControl
     {
         var b = _boxes.First(item => item.Index == page);
         var height = PageLayout.DisplayPoints(_pages[page], _rotation).Height;
-        var scale = _zoom / 100 * (96.0 / 72);
+        var scale = _zoom / 100 * PageLayout.PointToDip;
         return new PdfPoint((x - b.X) / scale, height - ((y - b.Y) / scale));
     }
 

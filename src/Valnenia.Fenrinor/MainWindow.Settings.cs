@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
         ApplyChrome();
         if (Active != null)
         {
-            Active.CacheBudget = (long)_settings.CacheMb * 1024 * 1024;
+            Active.CacheBudget = _settings.CacheMb * 1024 * 1024;
             await Active.SetNightAsync(_settings.Night);
         }
         SettingsStore.Save(_settings);
