@@ -6,7 +6,7 @@ public static class AppCatalog
     public static class Product
     {
         /// <summary>Where voluntary support is given.</summary>
-        public const string PayPalSupportUrl = "https://buymeacoffee.com/pdfviewer-dev";
+        public const string SupportUrl = "https://buymeacoffee.com/pdfviewer-dev";
 
         /// <summary>The product's site, where preview builds and reports go.</summary>
         public const string PreviewUrl = "https://" + UpdateFeed.Host + "/";

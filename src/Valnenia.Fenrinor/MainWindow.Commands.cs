@@ -188,7 +188,7 @@ public sealed partial class MainWindow
     private async void Open_Click(object sender, RoutedEventArgs e) => await RunAsync("open");
     private async void Tabs_Add(TabView sender, object args) => await RunAsync("open");
     private async void Support_Click(object sender, RoutedEventArgs e)
-        => await LaunchUri(AppCatalog.Product.PayPalSupportUrl);
+        => await LaunchUriAsync(AppCatalog.Product.SupportUrl);
 
     private async void Tabs_Close(TabView sender, TabViewTabCloseRequestedEventArgs args)
     {
@@ -292,8 +292,7 @@ public sealed partial class MainWindow
     private void NextTab()
     {
         if (Tabs.TabItems.Count == 0) return;
-        int next = Tabs.SelectedIndex < 0 ? 0 : (Tabs.SelectedIndex + 1) % Tabs.TabItems.Count;
-        Tabs.SelectedIndex = next;
+        Tabs.SelectedIndex = Tabs.SelectedIndex < 0 ? 0 : (Tabs.SelectedIndex + 1) % Tabs.TabItems.Count;
     }
 
     // The chrome folds in and out as one unit.
@@ -446,7 +445,7 @@ public sealed partial class MainWindow
                 if (answer == ContentDialogResult.Primary)
                     await ErrorReporter.SendAsync($"FENRINOR {ProductVersion()}\r\n\r\nminidumps:");
                 else if (answer == ContentDialogResult.Secondary)
-                    await LaunchUri(AppCatalog.Product.PreviewUrl);
+                    await LaunchUriAsync(AppCatalog.Product.PreviewUrl);
             }
             finally { Interlocked.Exchange(ref _reporting, 0); }
         });

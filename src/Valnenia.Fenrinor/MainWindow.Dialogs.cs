@@ -152,7 +152,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Open an arbitrary URI in the user's default handler.</summary>
-    private async Task LaunchUri(string uri)
+    private async Task LaunchUriAsync(string uri)
     {
         try { await Windows.System.Launcher.LaunchUriAsync(new Uri(uri)); }
         catch (Exception ex) { await ShowFailureAsync(ex); }

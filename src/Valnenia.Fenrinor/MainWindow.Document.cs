@@ -42,7 +42,7 @@ public sealed partial class MainWindow
         // viewport would either lose the position on every switch or leak metadata between files.
         var view = new Viewer.PdfViewport { CacheBudget = Math.Max(64, _settings.CacheMb) * 1024L * 1024L };
         view.ViewChanged += (_, _) => { RefreshStatus(); SyncToolToggles(); };
-        view.LinkActivated += (_, target) => _ = LaunchUri(target);
+        view.LinkActivated += (_, target) => _ = LaunchUriAsync(target);
         view.FieldEditRequested += async (_, field) =>
         {
             if (!RequireAnnotate(view) || view.Session is null)

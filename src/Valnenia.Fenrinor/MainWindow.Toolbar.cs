@@ -17,7 +17,7 @@ namespace Valnenia.Fenrinor;
 
 /// <summary>
 /// The whole desktop shell: chrome, tabs, palette, intro and all actions.
-/// Markup lives in MainWindow.xaml; this file holds the behaviour.
+/// Markup lives in MainWindow.xaml; the partial files beside this one hold the behaviour.
 /// </summary>
 public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 {

@@ -116,13 +116,13 @@ public sealed partial class MainWindow
 
     async Task SettingsAsync()
     {
-        ComboBox shell = new(), files = new(), color = new(), crop = new(), max = new(), update = new();
+        ComboBox shell = new(), theme = new(), color = new(), crop = new(), max = new(), update = new();
         CheckBox prompts = new() { Content = Strings.Get("AskRemain") }, bookmark = new() { Content = Strings.Get("Bookmark") };
         TextBox cache = new() { PlaceholderText = "0 / 64 MiB" };
         shell.Items.Add(Strings.Get("ThemeSystem")); shell.Items.Add(Strings.Get("ThemeLight")); shell.Items.Add(Strings.Get("ThemeDark"));
         shell.SelectedIndex = _settings.Shell == "Light" ? 1 : _settings.Shell == "Dark" ? 2 : 0;
-        files.Items.Add(Strings.Get("ThemeSystem")); files.Items.Add(Strings.Get("ThemeLight")); files.Items.Add(Strings.Get("ThemeDark"));
-        files.SelectedIndex = _settings.Theme == "Light" ? 1 : _settings.Theme == "Dark" ? 2 : 0;
+        theme.Items.Add(Strings.Get("ThemeSystem")); theme.Items.Add(Strings.Get("ThemeLight")); theme.Items.Add(Strings.Get("ThemeDark"));
+        theme.SelectedIndex = _settings.Theme == "Light" ? 1 : _settings.Theme == "Dark" ? 2 : 0;
         int colorChoice = _settings.InvertColors ? (_settings.InvertMode == KnownInvertModes.NormalLuminance ? 2 : 1) : 0;
         color.Items.Add(Strings.Get("ColorNormal")); color.Items.Add(Strings.Get("ColorSmart")); color.Items.Add(Strings.Get("ColorContrast"));
         color.SelectedIndex = colorChoice;
@@ -154,7 +154,7 @@ public sealed partial class MainWindow
             Spacing = 8D,
             Children =
             {
-                shell, files, color, crop, bookmark, prompts, rememberThumbs, fromStored, smart, grayscale, cache, max, update, language, pollIndefinitely, crumbIgnore, jsDomains,
+                shell, theme, color, crop, bookmark, prompts, rememberThumbs, fromStored, smart, grayscale, cache, max, update, language, pollIndefinitely, crumbIgnore, jsDomains,
                 new TextBlock { Text = Strings.Get("ShellHint"), TextWrapping = TextWrapping.Wrap }
             }
         };
@@ -164,7 +164,7 @@ public sealed partial class MainWindow
             {
                 Strings.Use(string.IsNullOrEmpty(_settings.Language) ? Strings.Language : _settings.Language);
                 _settings.Shell = shell.SelectedIndex == 1 ? "Light" : shell.SelectedIndex == 2 ? "Dark" : "System";
-                _settings.Theme = files.SelectedIndex == 1 ? "Light" : files.SelectedIndex == 2 ? "Dark" : "System";
+                _settings.Theme = theme.SelectedIndex == 1 ? "Light" : theme.SelectedIndex == 2 ? "Dark" : "System";
                 _settings.InvertColors = color.SelectedIndex != 0;
                 _settings.InvertMode = color.SelectedIndex == 2 ? KnownInvertModes.NormalLuminance : KnownInvertModes.ExactReversed;
                 int[] cropPercents = new[] { 0, 50, 60, 70, 80 };
@@ -257,10 +257,10 @@ public sealed partial class MainWindow
         if (!UpdateFeed.Verify(body, signature))
             return null;
         using var document = System.Text.Json.JsonDocument.Parse(body);
-        string? version = document.RootElement.TryGetProperty("version", out var version0) ? version0.GetString() : null;
-        string? url = document.RootElement.TryGetProperty("url", out var url0) ? url0.GetString() : null;
-        string? sha256 = document.RootElement.TryGetProperty("sha256", out var sha0) ? sha0.GetString() : null;
-        long size = document.RootElement.TryGetProperty("size", out var size0) && size0.TryGetInt64(out long parsedSize) ? parsedSize : 0;
+        string? version = document.RootElement.TryGetProperty("version", out var versionProperty) ? versionProperty.GetString() : null;
+        string? url = document.RootElement.TryGetProperty("url", out var urlProperty) ? urlProperty.GetString() : null;
+        string? sha256 = document.RootElement.TryGetProperty("sha256", out var sha256Property) ? sha256Property.GetString() : null;
+        long size = document.RootElement.TryGetProperty("size", out var sizeProperty) && sizeProperty.TryGetInt64(out long parsedSize) ? parsedSize : 0;
         return !string.IsNullOrWhiteSpace(version) && !string.IsNullOrWhiteSpace(sha256) && UpdateFeed.IsDownloadUrl(url, out _) ? new UpdateManifest(version, url!, sha256, size) : null;
     }
 
@@ -268,8 +268,7 @@ public sealed partial class MainWindow
     {
         if (!UpdateFeed.IsDownloadUrl(manifest.Url, out Uri? source) || source is null)
             return null;
-        string temp = Path.GetTempPath();
-        string final = Path.Combine(temp, "FENRINOR-" + manifest.Version + "-win-x64-setup.exe");
+        string final = Path.Combine(Path.GetTempPath(), "FENRINOR-" + manifest.Version + "-win-x64-setup.exe");
         string partial = final + ".partial";
         try
         {
@@ -376,7 +375,7 @@ public sealed partial class MainWindow
 
     async Task OpenSupportAsync(string uri)
     {
-        bool opened = false;
+        bool opened;
         try
         {
             opened = await Windows.System.Launcher.LaunchUriAsync(new Uri(uri));

@@ -81,8 +81,7 @@ namespace Valnenia.Fenrinor
             document.PrintPage += (_, args) =>
             {
                 if (next >= pages.Count || args.Graphics is null) { args.HasMorePages = false; return; }
-                var sequence = next + 1;
-                progress?.Invoke(sequence, pages.Count);
+                progress?.Invoke(next + 1, pages.Count);
                 var tile = renderPage(pages[next]);
                 using var bitmap = new System.Drawing.Bitmap(tile.Width, tile.Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
                 var data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, tile.Width, tile.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, bitmap.PixelFormat);
