@@ -1,9 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.MemoryMappedFiles;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
-using PDFiumCore;
-
 namespace Valnenia.Fenrinor.Pdf
 {
     /// <summary>A form field as surfaced to the viewer: index, name, type, value and widget rect.</summary>

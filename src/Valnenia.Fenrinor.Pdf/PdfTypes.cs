@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Drawing;
-
 namespace Valnenia.Fenrinor.Pdf;
 
 public readonly record struct TileRequest(int PageIndex, int Rotation, double PixelsPerPoint, int Column, int Row, int TileSize, bool Night, long Generation, bool Annotations = true, bool ForPrint = false);

@@ -1,5 +1,4 @@
 using Valnenia.Fenrinor.Pdf;
-using Windows.Foundation;
 
 namespace Valnenia.Fenrinor.Viewer;
 

@@ -1,5 +1,3 @@
-using Valnenia.Fenrinor;
-
 namespace Valnenia.Fenrinor.Viewer;
 
 public enum ViewerTool

@@ -1,13 +1,3 @@
-using System.Runtime.CompilerServices;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Markup;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Controls;
-using System;
-using Microsoft.UI.Xaml.Data;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Shapes;
 namespace Valnenia.Fenrinor
 {
     /// <summary>Prints rendered pages through the Windows Forms print dialog on a separate STA thread, disabling the owner window meanwhile.</summary>
