@@ -746,7 +746,7 @@ public sealed class DocumentSession : IAsyncDisposable
         {
             int before = CountAnnotations();
             var bytes = SaveBytes(_document, FPDF_INCREMENTAL);
-            bool appended = bytes.Length > 4 && bytes[0] == (byte)'%';
+            bool appended = bytes.Length > 4 && bytes[0] == '%';
             if (appended)
             {
                 File.WriteAllBytes(temp, bytes);
