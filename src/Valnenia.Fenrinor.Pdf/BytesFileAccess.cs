@@ -7,7 +7,7 @@ namespace Valnenia.Fenrinor.Pdf;
 internal sealed class BytesFileAccess : IDisposable
 {
     private readonly byte[] _bytes;
-    private readonly GCHandle _pin;
+    private GCHandle _pin;
     private readonly Func_int___IntPtr_uint_bytePtr_uint _read;
 
     public FPDF_FILEACCESS Access { get; }

@@ -276,7 +276,7 @@ public sealed class DocumentSession : IAsyncDisposable
                 continue;
             var buffer = new ushort[512];
             uint byteCount = PDFiumCore.fpdf_attachment.FPDFAttachmentGetName(attachment, ref buffer[0],
-                (uint)buffer.Length);
+                (uint)buffer.Length * 2);
             uint fileLength = 0;
             PDFiumCore.fpdf_attachment.FPDFAttachmentGetFile(attachment, IntPtr.Zero, 0, ref fileLength);
             result.Add(new PdfAttachment(i, PdfNative.FromWide(buffer, byteCount), fileLength));
@@ -383,6 +383,7 @@ public sealed class DocumentSession : IAsyncDisposable
                 if (_hiddenLayers.Contains(MarkName(mark)))
                 {
                     PDFiumCore.fpdf_edit.FPDFPageRemoveObject(page, obj);
+                    PDFiumCore.fpdf_edit.FPDFPageObjDestroy(obj);
                     break;
                 }
             }
@@ -502,12 +503,14 @@ public sealed class DocumentSession : IAsyncDisposable
         _lifetime.Cancel();
         try
         {
+            // Queued even while the document is still opening, so that it closes once open.
+            var closing = _worker.InvokeAsync(() =>
+            {
+                CloseHandles();
+                return 0;
+            });
             if (_worker.Ready.IsCompletedSuccessfully)
-                await _worker.InvokeAsync(() =>
-                {
-                    CloseHandles();
-                    return 0;
-                });
+                await closing;
         }
         catch
         {
@@ -727,7 +730,7 @@ public sealed class DocumentSession : IAsyncDisposable
             }
             catch
             {
-                TryReopen(dest, password);
+                TryReopen(Path, password);
                 throw;
             }
             OpenSaved(dest, password);
@@ -766,10 +769,10 @@ public sealed class DocumentSession : IAsyncDisposable
             {
                 File.Move(temp, dest, overwrite: true);
             }
-            catch
+            catch (Exception ex)
             {
                 TryReopen(dest, password);
-                throw;
+                throw new PdfSaveException("The saved copy could not replace the file.", ex);
             }
             OpenSaved(dest, password);
             return true;
@@ -1035,8 +1038,8 @@ public sealed class DocumentSession : IAsyncDisposable
             if (order.Length != 0)
                 PDFiumCore.fpdf_ppo.FPDF_ImportPagesByIndex(output, _document,
                     ref order[0], (uint)order.Length, 0);
-            File.WriteAllBytes(destination, SaveBytes(output, FPDF_NO_INCREMENTAL));
-            PDFiumCore.fpdfview.FPDF_CloseDocument(output);
+            try {File.WriteAllBytes(destination, SaveBytes(output, FPDF_NO_INCREMENTAL));}
+            finally {PDFiumCore.fpdfview.FPDF_CloseDocument(output);}
             return order.Length;
         }, cancellationToken);
 
@@ -1123,7 +1126,7 @@ public sealed class DocumentSession : IAsyncDisposable
             var bounds = PdfNative.Normalize(rect.Left, rect.Top, rect.Right, rect.Bottom);
             var text = new ushort[1024];
             uint length = PDFiumCore.fpdf_annot.FPDFAnnotGetStringValue(annot, "Contents", ref text[0],
-                (uint)text.Length);
+                (uint)text.Length * 2);
             list.Add(new PdfAnnotation(i, subtype, bounds, PdfNative.FromWide(text, length)));
             PDFiumCore.fpdf_annot.FPDFPageCloseAnnot(annot);
         }
@@ -1298,9 +1301,9 @@ public sealed class DocumentSession : IAsyncDisposable
             var name = new ushort[256];
             var value = new ushort[1024];
             uint nameLength = PDFiumCore.fpdf_annot.FPDFAnnotGetFormFieldName(_form, annot, ref name[0],
-                (uint)name.Length);
+                (uint)name.Length * 2);
             uint valueLength = PDFiumCore.fpdf_annot.FPDFAnnotGetFormFieldValue(_form, annot, ref value[0],
-                (uint)value.Length);
+                (uint)value.Length * 2);
             var rectangle = new FS_RECTF_();
             PDFiumCore.fpdf_annot.FPDFAnnotGetRect(annot, rectangle);
             bool set = PDFiumCore.fpdf_annot.FPDFAnnotIsChecked(_form, annot) != 0;

@@ -86,6 +86,7 @@ namespace PDFiumCore
         [DllImport(Lib)] public static extern void FPDFPage_SetRotation(IntPtr page, int rotate);
         [DllImport(Lib)] public static extern void FPDFPage_InsertObject(IntPtr page, IntPtr obj);
         [DllImport(Lib)] public static extern int FPDFPage_RemoveObject(IntPtr page, IntPtr obj);
+        [DllImport(Lib)] public static extern void FPDFPageObj_Destroy(IntPtr obj);
         [DllImport(Lib)] public static extern int FPDFPage_CountObjects(IntPtr page);
         [DllImport(Lib)] public static extern IntPtr FPDFPage_GetObject(IntPtr page, int index);
         [DllImport(Lib)] public static extern int FPDFPage_GenerateContent(IntPtr page);
@@ -302,6 +303,7 @@ namespace PDFiumCore
         public static void FPDFPageSetRotation(FpdfPageT page, int rotate) => Pdfium.FPDFPage_SetRotation(Of(page), rotate);
         public static void FPDFPageInsertObject(FpdfPageT page, FpdfPageobjectT obj) => Pdfium.FPDFPage_InsertObject(Of(page), Of(obj));
         public static int FPDFPageRemoveObject(FpdfPageT page, FpdfPageobjectT obj) => Pdfium.FPDFPage_RemoveObject(Of(page), Of(obj));
+        public static void FPDFPageObjDestroy(FpdfPageobjectT obj) => Pdfium.FPDFPageObj_Destroy(Of(obj));
         public static int FPDFPageCountObjects(FpdfPageT page) => Pdfium.FPDFPage_CountObjects(Of(page));
         public static FpdfPageobjectT FPDFPageGetObject(FpdfPageT page, int index) => new(Pdfium.FPDFPage_GetObject(Of(page), index));
         public static int FPDFPageGenerateContent(FpdfPageT page) => Pdfium.FPDFPage_GenerateContent(Of(page));

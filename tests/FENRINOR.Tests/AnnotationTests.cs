@@ -46,6 +46,15 @@ public class AnnotationTests
     }
 
     [Fact]
+    public async Task ANoteLongerThanHalfTheBufferComesBackWhole()
+    {
+        await using var session = await OpenTests.Open(TestPdf.Text("Long"));
+        var text = new string('x', 600);
+        await session.AddNoteAsync(0, 100, 100, text);
+        Assert.Equal(text, Assert.Single(await session.GetAnnotationsAsync(0)).Contents);
+    }
+
+    [Fact]
     public async Task ASignatureStampShowsInkOrAPicture()
     {
         await using var session = await OpenTests.Open(TestPdf.Text("Signed"));

@@ -35,4 +35,16 @@ public class SaveTests
         await using var saved = await OpenTests.Open(copy);
         Assert.Equal(1, (await saved.GetPageAsync(0)).Rotation);
     }
+
+    [Fact]
+    public async Task ASaveAsThatCannotReplaceItsTargetLeavesTheSessionOnTheOriginal()
+    {
+        var path = TestPdf.Text("Original");
+        var folder = TestPdf.NewPath();
+        Directory.CreateDirectory(folder);
+        await using var session = await OpenTests.Open(path);
+        await Assert.ThrowsAnyAsync<IOException>(() => session.SaveAsync(folder, incremental: false));
+        Assert.Equal(path, session.Path);
+        Assert.Equal("Original", (await session.GetTextAsync(0)).Trim());
+    }
 }
