@@ -1747,7 +1747,10 @@ public sealed class DocumentSession : IAsyncDisposable
             removed++;
         }
         if (removed > 0)
+        {
             PDFiumCore.fpdf_edit.FPDFPageGenerateContent(page);
+            _textPage = -1;   // the page's text is read again
+        }
         return removed;
     }
 

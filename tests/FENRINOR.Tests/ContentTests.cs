@@ -38,6 +38,7 @@ public class ContentTests
     public async Task RedactionRemovesWhatARectangleCoversAndPaintsItBlack()
     {
         await using var session = await OpenTests.Open(Page());
+        Assert.Equal("Old words", (await session.GetTextAsync(0)).Trim());
         await session.RedactRectsAsync(0, [TextArea]);
         Assert.Equal("", (await session.GetTextAsync(0)).Trim());
         var tile = await session.RenderPageAsync(0, 0, 1.0, false);
