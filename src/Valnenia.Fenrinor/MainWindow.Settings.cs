@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
 
         _settings.Theme = (theme.SelectedItem as ComboBoxItem)?.Tag as string ?? "System";
         _settings.Language = language.SelectedItem?.ToString() ?? "cs-CZ";
-        _settings.CacheMb = (int)cache.Value;
+        _settings.CacheMb = double.IsNaN(cache.Value) ? _settings.CacheMb : (int)cache.Value;
         _settings.Night = night.IsChecked ?? false;
         Strings.Use(_settings.Language);
         Windows.Globalization.ApplicationLanguages.PrimaryLanguageOverride = _settings.Language;

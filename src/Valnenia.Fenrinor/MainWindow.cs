@@ -59,7 +59,7 @@ public sealed partial class MainWindow
     void AddOutline(OutlineNode node, int depth)
     {
         var button = new Button { Content = node.Title, HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(depth * 12D, 0D, 0D, 0D) };
-        button.Click += async (_, _) => { if (Active is not null && node.PageIndex >= 0) await Active.GoToAsync(node.PageIndex); };
+        button.Click += async (_, _) => { try { if (Active is not null && node.PageIndex >= 0) await Active.GoToAsync(node.PageIndex); } catch (Exception ex) { await ShowFailureAsync(ex); } };
         SideBody.Children.Add(button);
         foreach (var child in node.Children)
             AddOutline(child, depth + 1);
@@ -587,7 +587,7 @@ public sealed partial class MainWindow
         {
             if (Active?.Session is not { } session) return;
             var extension = Path.GetExtension(attachment.Name);
-            if (await PickSaveAsync(extension.Length > 1 ? extension : ".bin") is not { } destination) return;
+            if (await PickSaveAsync(extension.Length > 1 ? extension : ".bin", Path.GetFileNameWithoutExtension(attachment.Name)) is not { } destination) return;
             await session.SaveAttachmentAsync(attachment.Index, destination);
             Status.Text = destination;
         }
@@ -632,11 +632,11 @@ public sealed partial class MainWindow
         }
     }
 
-    async Task<string?> PickSaveAsync(string extension)
+    async Task<string?> PickSaveAsync(string extension, string? name = null)
     {
         var picker = new FileSavePicker { CommitButtonText = "Save" };
         picker.FileTypeChoices.Add(extension[1..].ToUpperInvariant(), new[] { extension });
-        picker.SuggestedFileName = Path.GetFileNameWithoutExtension(ActivePath.Substring(Math.Max(ActivePath.LastIndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }), 0))) + "-comments";
+        picker.SuggestedFileName = name ?? Path.GetFileNameWithoutExtension(ActivePath.Substring(Math.Max(ActivePath.LastIndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }), 0))) + "-comments";
         var windowHandle = WinRT.Interop.WindowNative.GetWindowHandle(this);
         WinRT.Interop.InitializeWithWindow.Initialize(picker, windowHandle);
         return (await picker.PickSaveFileAsync())?.Path;
