@@ -442,7 +442,7 @@ public sealed class PdfViewport : UserControl
             {
                 try
                 {
-                    if (generation != _generation || _canvas.Device is null || rendered.Width < 1 || rendered.Height < 1) return;
+                    if (generation != _generation || session != _session || _canvas.Device is null || rendered.Width < 1 || rendered.Height < 1) return;
                     var bitmap = CanvasBitmap.CreateFromBytes(_canvas, rendered.Bgra, rendered.Width, rendered.Height, Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized);
                     _cache.Put(key, bitmap, rendered.Width * rendered.Height * 4);
                     _canvas.Invalidate();
